@@ -4,7 +4,7 @@ namespace PwbServerAddin.Base
     using System.Collections.Generic;
     using System.Linq;
     using Aras.IOM;
-    using ArasUtil;
+    using static ArasUtil;
     using PwbArasCommon;
     using System.Collections;
     using System.Xml;

@@ -88,8 +88,8 @@ namespace PwbServerAddin.Base
                 _Innovator,
                 ItemWithSourceId.getType(),
                 ItemWithSourceId.getID(),
-                out SourceObjectGeneration,
-                out LatestSourceObjectGeneration);
+                ref SourceObjectGeneration,
+                ref LatestSourceObjectGeneration);
             // The relation is treated as current only when the source's generation equals the
             // latest generation. GetLatestRelation relies on this flag.
             _SourceObjectHasLatestGeneration =
@@ -207,7 +207,7 @@ namespace PwbServerAddin.Base
             // The versioning mode follows the source object, because the relation is removed
             // through the source object.
             if (SourcePdmObj.IsVersioningEnabled())
-                VersioningEnabled = ArasUtil.Versioning.Version;
+                VersioningEnabled = ArasUtil.Versioning.True;
             else
                 VersioningEnabled = ArasUtil.Versioning.Ignore;
             Item Result = SourcePdmObj.DeleteRelation(
@@ -248,8 +248,8 @@ namespace PwbServerAddin.Base
                         SourceObjectWithLatestGeneration.getID(),
                         InternalItem.getType(),
                         TargetItemId,
-                        out NextRelationItem,
-                        out RelatedObjectItem);
+                        ref NextRelationItem,
+                        ref RelatedObjectItem);
                 PdmRelation PdmRelationWithLastLeftObject = null;
                 if (FoundRelatedObjectWithId)
                 {

@@ -177,7 +177,7 @@ namespace PwbServerAddin.PdmActions
                     RightItem,
                     RelationType,
                     Attributes,
-                    LeftPdmObj.IsVersioningEnabled() ? ArasUtil.Versioning.Version : ArasUtil.Versioning.Ignore);
+                    LeftPdmObj.IsVersioningEnabled() ? ArasUtil.Versioning.True : ArasUtil.Versioning.Ignore);
                 NewPdmRelationNode = new PdmRelation(
                     _Innovator,
                     GetSessionInfo(),

@@ -37,7 +37,7 @@ namespace PwbServerAddin.PdmActions
 
             XmlUtil XmlUtilObj = new XmlUtil();
 
-            string[] CatiaAttributesArray = _PdmSessionInfoObj.GetPartToCadDocRelation();
+            string CatiaAttributesArray = _PdmSessionInfoObj.GetPartToCadDocRelation();
             string CatiaFileType = _PdmSessionInfoObj.GetCatiaFileType();
 
             //Create part id list

@@ -442,7 +442,7 @@ namespace PwbServerAddin.PdmActions
             {
                 if(_FilePdmNode != null && _PsnNode != null)
                 {
-                    if (_FilePdmNode.PdmStatus == PdmStatus.NEW)
+                    if (_FilePdmNode.PdmStatus == PdmStatus.NOT_IN_PDM)
                     {
                         _UserMessages.Add(new UserMessage("No file PDM item exists yet, creating it.", MessageType.Information));
                         _FilePdmNode.CreatePdmNode(_PsnNode, ref _NewlyCreatedPdmObjs, ref _RefCatiaFileNodes, ref _Log, _PartDialogAttributes, _CadDocDialogAttributes);
@@ -481,7 +481,7 @@ namespace PwbServerAddin.PdmActions
             }
 
             //Now, the part is main:
-            if (_PartPdmNode.PdmStatus == PdmStatus.NEW)
+            if (_PartPdmNode.PdmStatus == PdmStatus.NOT_IN_PDM)
             {
                 // The part number is added only when the dialog did not already supply that
                 // attribute, so a dialog value takes precedence.
@@ -507,14 +507,14 @@ namespace PwbServerAddin.PdmActions
                     _PartPdmNode.QueryExistingStandardPart(_PsnNode, _PartNumber);
 
                     _UserMessages.Add(new UserMessage("Standard part file PDM item exists, expanding for it.", MessageType.Information));
-                    // Expanding the existing document usually leaves the file node no longer NEW,
+                    // Expanding the existing document usually leaves the file node no longer NOT_IN_PDM,
                     // in which case the block below is skipped.
                     _FilePdmNode.ExpandExistingDocument(_PartPdmNode);
                 }
             }
 
             //Now, process the document (drawing) if it exists:
-            if (_FilePdmNode != null && _FilePdmNode.PdmStatus == PdmStatus.NEW)
+            if (_FilePdmNode != null && _FilePdmNode.PdmStatus == PdmStatus.NOT_IN_PDM)
             {
                 _UserMessages.Add(new UserMessage("No main file PDM item exists yet, creating it.", MessageType.Information));
 
@@ -600,8 +600,8 @@ namespace PwbServerAddin.PdmActions
             // null argument clears them.
             PartDialogAttributes = PartDialogAttributesObj;
 
-            // Any status other than NEW is treated as existing.
-            if (_FilePdmNode.PdmStatus == PdmStatus.NEW)
+            // Any status other than NOT_IN_PDM is treated as existing.
+            if (_FilePdmNode.PdmStatus == PdmStatus.NOT_IN_PDM)
             {
                 _UserMessages.Add(new UserMessage("No aux file PDM item exists yet, creating it.", MessageType.Information));
                 _FilePdmNode.CreatePdmNode(_PsnNode, ref _NewlyCreatedPdmObjs, ref _RefCatiaFileNodes, ref _Log, _PartDialogAttributes, _CadDocDialogAttributes);

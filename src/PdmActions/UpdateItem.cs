@@ -128,7 +128,7 @@ namespace PwbServerAddin.PdmActions
             List<string> ChangedProperties;
             // Versioning items use automatic versioning; all others are updated without creating a
             // version.
-            PdmObject UpdatedObject = ObjectWorker.UpdateAttributes(ObjectData.DialogAttributes, out UpdatedItem, out ChangedProperties, ObjectWorker.IsVersioningEnabled() ? ArasUtil.Versioning.Auto : ArasUtil.Versioning.ForceNoVersioning);
+            PdmObject UpdatedObject = ObjectWorker.UpdateAttributes(ObjectData.DialogAttributes, out UpdatedItem, out ChangedProperties, ObjectWorker.IsVersioningEnabled() ? ArasUtil.Versioning.Ignore : ArasUtil.Versioning.False);
 
             if (UpdatedItem.isError())
             {

@@ -4,8 +4,6 @@ namespace PwbServerAddin.PdmActions
     using System.Collections.Generic;
     using System.Xml;
 
-    using X = PwbServerAddin.Xml;
-    using PSX = PwbServerAddin.SimpleXml;
     using P = PwbServerAddin.Base;
     using A = PwbServerAddin.Base.ArasUtil;
     using PA = PwbArasCommon;

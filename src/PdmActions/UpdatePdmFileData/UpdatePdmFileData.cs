@@ -3,7 +3,7 @@ using System.Xml;
 using Aras.IOM;
 using PwbArasCommon;
 using PwbServerAddin.Base;
-using PwbServerAddin.Base.ArasUtil;
+using static PwbServerAddin.Base.ArasUtil;
 
 namespace PwbServerAddin.PdmActions.UpdatePdmFileData
 {
@@ -637,14 +637,14 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                 PdmObject obj = new PdmObject(_Innovator, GetSessionInfo(), ref updateItem, ref ResponseXmlDoc, ref _Log);
 
                 // by default update the current generation
-                Versioning versioning = Versioning.NoVersioning;
+                Versioning versioning = Versioning.False;
 
                 // A new generation is made only when the client asked for one and this is not the
                 // UpdateAfterFileUpload call. Every other path updates the current generation in
                 // place.
                 if (tempTuple.CreateNewVersion && !IsLastUpdate())
                 {
-                    versioning = Versioning.NewGeneration;
+                    versioning = Versioning.True;
                 }
 
                 Item resultItem;

@@ -1,0 +1,55 @@
+using System;
+using System.IO;
+using Aras.IOM;
+using Npgsql;
+
+namespace PwbServerAddin.Tests
+{
+    /// <summary>A database of its own with the product's data imported, and the host start's session on it.</summary>
+    public sealed class Session : IDisposable
+    {
+        public readonly string ConnectionString;
+        public readonly Innovator Admin;
+
+        public Session()
+        {
+            NpgsqlConnectionStringBuilder Builder = new NpgsqlConnectionStringBuilder(Environment.GetEnvironmentVariable("ARAS_STANDIN_DB")
+                ?? "Host=localhost;Username=postgres;Password=postgres;Database=pwbserver");
+            Builder.Database = "pwbtest_" + Guid.NewGuid().ToString("N");
+            ConnectionString = Builder.ConnectionString;
+            Admin = Connect("admin");
+            string DataFile = Path.Combine(AppContext.BaseDirectory, "PwbServerData.aml");
+            Import(File.ReadAllText(DataFile));
+        }
+
+        public Innovator Connect(string LoginName)
+        {
+            return PwbServerHost.Program.Connect(LoginName, ConnectionString);
+        }
+
+        public void Import(string Aml)
+        {
+            string Result = PwbServerHost.Program.Process(Admin, Aml);
+            if (Result.StartsWith("Error: "))
+                throw new InvalidOperationException(Result);
+        }
+
+        /// <summary>Sends one function request with the given attributes and body; returns the response.</summary>
+        public string Request(string Function, string Body = "", string Attributes = "", Innovator User = null)
+        {
+            return PwbServerHost.Program.Process(User ?? Admin,
+                "<request><function name=\"" + Function + "\" " + Attributes + ">" + Body + "</function></request>");
+        }
+
+        public void Dispose()
+        {
+            NpgsqlConnection.ClearAllPools();
+            NpgsqlConnectionStringBuilder Builder = new NpgsqlConnectionStringBuilder(ConnectionString);
+            string Database = Builder.Database;
+            Builder.Database = "postgres";
+            using NpgsqlConnection Connection = new NpgsqlConnection(Builder.ConnectionString);
+            Connection.Open();
+            new NpgsqlCommand("DROP DATABASE IF EXISTS \"" + Database + "\" WITH (FORCE)", Connection).ExecuteNonQuery();
+        }
+    }
+}
