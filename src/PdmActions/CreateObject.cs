@@ -32,12 +32,12 @@ namespace PwbServerAddin.PdmActions
             IDictionary<String, String> values = _XmlUtilObj.GetDialogNodeValues(dialog);
 
             // A type that differs from its main class is treated as a classification of that
-            // class, so the item is created as the main class with the type stored under
-            // "classification".
+            // class, so the item is created as the main class with the sub class of the type stored
+            // under "classification".
             if (mainClass != type)
             {
                 // Add throws if the dialog already supplied a "classification" key.
-                values.Add("classification", type);
+                values.Add("classification", _PdmNodeUtilObj.GetPdmSubClass(type));
             }
 
             PdmNodeUtil pdmNodeUtil = new PdmNodeUtil();

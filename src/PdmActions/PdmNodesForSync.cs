@@ -414,12 +414,12 @@ namespace PwbServerAddin.PdmActions
 			} //end if (IgnoreDialogAttributes == false)
 			
 			// The classification is only sent when the class is more specific than its object
-			// type. For example, "Part::electric" resolves to type "Part" and so gets
-			// classification "Part::electric", while a plain "Part" gets none.
+			// type. For example, "/Part/Component" resolves to type "Part" and so gets the sub
+			// class "Component" as classification, while a plain "Part" gets none.
 			if (objType != this._PdmClass)
 			{
 				//add class attribute
-				MergedDialogAttributes.Add("classification",this._PdmClass);
+				MergedDialogAttributes.Add("classification",new PdmNodeUtil().GetPdmSubClass(this._PdmClass));
 			}
 			
 			if (MergedDialogAttributes != null)

@@ -309,10 +309,8 @@ namespace PwbArasCommon
                   }
                   else
                   {
-                     // Writes directly to the debug writer, so a duplicate throws if no writer was
-                     // set.
-                     _DebugWriter.WriteLine("XmlUtils.GetDialogNodeValues -> ignored duplicate attribute '{0}' with value '{1}'", 
-                     new Object[]{keyValue, nodeValue});
+                     WriteLine(string.Format("XmlUtils.GetDialogNodeValues -> ignored duplicate attribute '{0}' with value '{1}'", 
+                     new Object[]{keyValue, nodeValue}));
                   }
                }
             }

@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Xml;
 using Aras.IOM;
 using Npgsql;
 
@@ -39,6 +41,35 @@ namespace PwbServerAddin.Tests
         {
             return PwbServerHost.Program.Process(User ?? Admin,
                 "<request><function name=\"" + Function + "\" " + Attributes + ">" + Body + "</function></request>");
+        }
+
+        /// <summary>The values of the attribute Name of every object (o) or relation (r) in a response.</summary>
+        public static List<string> Values(string Response, string Name, string Element = "o")
+        {
+            XmlDocument Document = new XmlDocument();
+            Document.LoadXml(Response);
+            List<string> Result = new List<string>();
+            foreach (XmlNode Node in Document.SelectNodes("//" + Element + "/a[@name='" + Name + "'] | //" + Element + "/a[@name='PwbInfo']/v[@name='" + Name + "']"))
+                Result.Add(Node.InnerText);
+            return Result;
+        }
+
+        public static string Value(string Response, string Name, string Element = "o")
+        {
+            List<string> Found = Values(Response, Name, Element);
+            return Found.Count > 0 ? Found[0] : null;
+        }
+
+        /// <summary>Creates an item through createItem and returns its OBID.</summary>
+        public string Create(string Class, string Number, string Name = "")
+        {
+            return Value(Request("createItem", "<o><a name=\"Class\">" + Class + "</a><d><a name=\"item_number\">" + Number +
+                "</a><a name=\"name\">" + Name + "</a></d></o>"), "OBID");
+        }
+
+        public static string Object(string Id, string Class, string Body = "")
+        {
+            return "<o><a name=\"OBID\">" + Id + "</a><a name=\"Class\">" + Class + "</a>" + Body + "</o>";
         }
 
         public void Dispose()
