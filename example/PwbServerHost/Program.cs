@@ -7,6 +7,7 @@ using System.IO;
 using System.Xml;
 using Aras.IOM;
 using PwbServerAddin;
+using PwbServerAddin.ServerMethods;
 
 namespace PwbServerHost
 {
@@ -37,10 +38,21 @@ namespace PwbServerHost
             }
         }
 
-        /// <summary>The server session of a user; a null connection string takes ARAS_STANDIN_DB.</summary>
+        /// <summary>
+        /// The server session of a user (a null connection string takes ARAS_STANDIN_DB), with the
+        /// add-in's server methods registered.
+        /// </summary>
         public static Innovator Connect(string LoginName, string ConnectionString)
         {
-            return new Innovator(LoginName, ConnectionString);
+            Innovator InnovatorObj = new Innovator(LoginName, ConnectionString);
+            InnovatorObj.Methods["PwbApplySQL"] = PwbServerMethods.PwbApplySQL;
+            InnovatorObj.Methods["PwbUpdateBomQuantity"] = PwbServerMethods.PwbUpdateBomQuantity;
+            InnovatorObj.ServerEvents["BOM Instance onAfterAdd"] = "PwbUpdateBomQuantity";
+            InnovatorObj.ServerEvents["BOM Instance onAfterDelete"] = "PwbUpdateBomQuantity";
+            Item Created = InnovatorObj.applySQL(PwbServerMethods.ChildsOfIdentityFunction);
+            if (Created.isError())
+                throw new InvalidOperationException(Created.getErrorString());
+            return InnovatorObj;
         }
 
         /// <summary>Imports an AML document or answers a request; returns the text to print.</summary>
