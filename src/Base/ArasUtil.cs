@@ -696,7 +696,9 @@ namespace PwbServerAddin.Base
             LeftItem = ResultParent;
 
             // RelationToCreate still holds its "add" properties, so applying "get" looks up the
-            // created relation by source_id, related_id and the attributes.
+            // created relation by source_id, related_id and the attributes; source_id is the
+            // parent as returned, which holds the relation also when it is a new generation.
+            RelationToCreate.setProperty("source_id", LeftItem.getID());
             Item ResultRelationship = RelationToCreate.apply("get");
             CheckItem(ResultRelationship, "ArasUtil.CreateRelation -> ResultRelItem");
             return ResultRelationship;

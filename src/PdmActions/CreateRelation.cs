@@ -231,10 +231,10 @@ namespace PwbServerAddin.PdmActions
             // new generation of it.
             PdmObject ResultLeftPdmObj = NewPdmRelationNode.GetSourcePdmObject();
             // Generation changes are reported against the left object the client sent, when one
-            // was included.
+            // was included; LeftItem is still that object as read before the relation was added.
             AddGenerationChangeInfo(
                 RelationData.LeftObject,
-                LeftPdmObj.InternalItem,
+                LeftItem,
                 ref ResultLeftPdmObj);
             _ResponseFunctionXmlElement.AppendChild(ResultLeftPdmObj.GetXmlElement());
 

@@ -671,7 +671,12 @@ namespace Aras.IOM
             if (LockedByOther(Row))
                 return Error("1", LockedError);
             if (Lock != Row.ContainsKey("locked_by_id"))
-                Write(Type, Row["id"], new Dictionary<string, string> { { "locked_by_id", Lock ? Inn.getUserID() : null }, { "new_version", Lock ? "0" : null } });
+            {
+                Dictionary<string, string> Values = new Dictionary<string, string> { { "locked_by_id", Lock ? Inn.getUserID() : null } };
+                if (IsVersionable(Type))
+                    Values["new_version"] = Lock ? "0" : null;
+                Write(Type, Row["id"], Values);
+            }
             return Get(Type, Row["id"]);
         }
 
