@@ -625,10 +625,10 @@ namespace PwbServerAddin.Base
         public Item DeleteRelation(Innovator InnovatorObj, ref Item SourceItem, string RelationId,
             string RelationType, ArasUtil.Versioning IsNewVersion)
         {
-            // Only Versioning.False leaves out version="0"; True and Ignore both update in place,
-            // which is the opposite of how CreateRelation handles the same flag.
+            // As in CreateRelation, only Versioning.False sends version="0" to update the parent in
+            // place; True and Ignore let the server decide whether a new version is created.
             string AmlTemplate = @"<AML><Item id='{0}' type='{1}' action='update' " + 
-                ((IsNewVersion == ArasUtil.Versioning.False) ? "" : "version='0'")
+                ((IsNewVersion == ArasUtil.Versioning.False) ? "version='0'" : "")
                 + @" ><Relationships><Item id='{2}' type='{3}' action='delete' /></Relationships></Item></AML>";
 
              string AmlToExecute = string.Format(AmlTemplate, SourceItem.getID(), SourceItem.getType(), RelationId, RelationType);

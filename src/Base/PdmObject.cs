@@ -1113,7 +1113,7 @@ namespace PwbServerAddin.Base
                         string relID = rel.InternalItem.getID();
 
                         // delete CAD document relation
-                        Item delRelResult = DeleteItemInternal(_Innovator, rel.InternalItem.getType(), rel.InternalItem.getID(), false);
+                        Item delRelResult = TryAction(() => DeleteItemInternal(_Innovator, rel.InternalItem.getType(), rel.InternalItem.getID(), false));
                         delRelResult.getResult();
                         if (!delRelResult.isError())
                         {
@@ -1129,7 +1129,7 @@ namespace PwbServerAddin.Base
                         // Each CAD document is deleted together with its native file and
                         // thumbnail. Failures are logged and skipped, and only successes are
                         // listed as changed.
-                        Item delObjResult = DeleteItemInternal(_Innovator, cadDoc.InternalItem.getType(), cadDoc.InternalItem.getID(), true);
+                        Item delObjResult = TryAction(() => DeleteItemInternal(_Innovator, cadDoc.InternalItem.getType(), cadDoc.InternalItem.getID(), true));
                         string delResult = delObjResult.getResult();
                         _Log.WriteLine("PdmObject.PerformAction (CAD doc '" + internalID + "' -> DeleteObjResultString:'" + delResult +"'");
                         if (!delObjResult.isError())
@@ -1483,7 +1483,7 @@ namespace PwbServerAddin.Base
             // if a file object was in use it was not deleted, e.g. if another cad doc references it
             if (nativeFile != null)
             {
-                _ArasUtilObj.DeleteItem(InnovatorObj, nativeFile.getType(), nativeFile.getID());
+                TryAction(() => _ArasUtilObj.DeleteItem(InnovatorObj, nativeFile.getType(), nativeFile.getID()));
             }
 
             // Delete thumbnail
@@ -1500,11 +1500,27 @@ namespace PwbServerAddin.Base
                         // File id; links of 17 characters or fewer leave any thumbnail in place. A
                         // link of length 82 yields a 65-character remainder.
                         string thumbnailId = thumbnailLink.Substring(17);
-                        _ArasUtilObj.DeleteItem(InnovatorObj, "File", thumbnailId);
+                        TryAction(() => _ArasUtilObj.DeleteItem(InnovatorObj, "File", thumbnailId));
                     }
                 }
             }
             return deleteResult;
+        }
+
+        /// <summary>
+        /// Runs a secondary delete or purge; a failure comes back as an error item, which the
+        /// callers log and skip.
+        /// </summary>
+        private Item TryAction(Func<Item> SecondaryAction)
+        {
+            try
+            {
+                return SecondaryAction();
+            }
+            catch (PwbException ex)
+            {
+                return ex.ErrorItem ?? _Innovator.newError(ex.Message);
+            }
         }
 
         /// <summary>
@@ -1538,7 +1554,7 @@ namespace PwbServerAddin.Base
             // if nativefile is not defined no native file is there eg. WTPart document
             if (nativefile != null)
             {
-                _ArasUtilObj.SimpleAction(InnovatorObj, nativefile.getType(), nativefile.getID(), "purge");
+                TryAction(() => _ArasUtilObj.SimpleAction(InnovatorObj, nativefile.getType(), nativefile.getID(), "purge"));
             }
 
             // The thumbnail is purged only when the main purge succeeded.
@@ -1554,7 +1570,7 @@ namespace PwbServerAddin.Base
                         // Same rule as in DeleteItemInternal: only the text after the first 17
                         // characters is used as the File id, and short links purge no thumbnail.
                         string thumbnailId = thumbnailLink.Substring(17);
-                        _ArasUtilObj.SimpleAction(InnovatorObj, "File", thumbnailId, "purge");
+                        TryAction(() => _ArasUtilObj.SimpleAction(InnovatorObj, "File", thumbnailId, "purge"));
                     }
                 }
             }

@@ -67,6 +67,19 @@ namespace PwbServerAddin.Tests
                 "</a><a name=\"name\">" + Name + "</a></d></o>"), "OBID");
         }
 
+        /// <summary>Creates a relation through createRelation and returns the response.</summary>
+        public string Relate(string Class, string Left, string LeftClass, string Right, string RightClass, string Body = "")
+        {
+            return Request("createRelation", "<o><a name=\"Class\">" + Class + "</a><a name=\"Left\">" + Left + "</a><a name=\"Class1\">" + LeftClass +
+                "</a><a name=\"Right\">" + Right + "</a><a name=\"Class2\">" + RightClass + "</a>" + Body + "</o>");
+        }
+
+        /// <summary>The current item of a type with that item_number, as a query answers it.</summary>
+        public string Current(string Class, string Number)
+        {
+            return Request("query", "<o><a name=\"Class\">" + Class + "</a><d><a name=\"item_number\">" + Number + "</a></d></o>");
+        }
+
         public static string Object(string Id, string Class, string Body = "")
         {
             return "<o><a name=\"OBID\">" + Id + "</a><a name=\"Class\">" + Class + "</a>" + Body + "</o>";
