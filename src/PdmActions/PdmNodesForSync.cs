@@ -738,8 +738,8 @@ namespace PwbServerAddin.PdmActions
 					
 					var displayNames = new string[udpNames.Length];
 					
-					// Without display names no UDP is mapped, because the values are looked up on
-					// the PSN node by display name.
+					// Without display names no UDP is mapped. The values are looked up on the PSN
+					// node by UDP name, the key under which the PSN node stores them.
 					if (GetSessionInfo().SessionInfoContainsAttr("CatiaUDPDisplayNames") == true)
 					{
 						displayNames = GetSessionInfo().GetSessionInfoAttribute("CatiaUDPDisplayNames").Split(new char[]{','});
@@ -753,11 +753,11 @@ namespace PwbServerAddin.PdmActions
 							//attribute value must be set to part node for any update direction other than "PdmToCad" !
 							if (updateDirection != "PdmToCad")
 							{
-								if (PsnNode.UserDefCatiaAttrs.ContainsKey(displayName) == true)
+								if (PsnNode.UserDefCatiaAttrs.ContainsKey(udpName) == true)
 								{
 									var referencedType = this.GetSessionInfo().GetReferencedType(udpName);
-									AddToAttrDictionary(udpName,PsnNode.UserDefCatiaAttrs[displayName],referencedType,ref AttributesForPart, ref AttributesForCadDoc);
-								} //end if (PsnNode.UserDefCatiaAttrs.ContainsKey(displayName) == true)
+									AddToAttrDictionary(udpName,PsnNode.UserDefCatiaAttrs[udpName],referencedType,ref AttributesForPart, ref AttributesForCadDoc);
+								} //end if (PsnNode.UserDefCatiaAttrs.ContainsKey(udpName) == true)
 							} //end if (updateDirection != "PdmToCad")
 						} //end for (int i = 0; i< udpNames.Length; i++)
 					} //end if (GetSessionInfo().SessionInfoContainsAttr("CatiaUDPDisplayNames") == true)
