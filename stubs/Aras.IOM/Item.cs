@@ -18,7 +18,7 @@ namespace Aras.IOM
         {
             this.Inn = Inn;
             node = Node;
-            dom = Node.OwnerDocument;
+            dom = Node?.OwnerDocument;
         }
 
         internal Item(Innovator Inn, string Code, string Message)
@@ -34,11 +34,7 @@ namespace Aras.IOM
         {
             if (Elements.Count == 1)
                 return new Item(Inn, Elements[0]);
-            Item Result = new Item(Inn, Dom.DocumentElement ?? Dom.CreateElement("Result"));
-            Result.dom = Dom;
-            Result.node = Elements.Count > 0 ? Elements[0] : null;
-            Result.Nodes = Elements;
-            return Result;
+            return new Item(Inn, Elements.Count > 0 ? Elements[0] : null) { dom = Dom, Nodes = Elements };
         }
 
         private XmlElement Prop(string Name)

@@ -16,7 +16,7 @@ namespace Aras.IOM
         private const string LockedError = "Aras.Server.Core.ItemIsLockedBySomeoneElseException";
         private static readonly string[] IntegerColumns = { "generation", "is_current", "is_released" };
         private static readonly string[] ReadOnly = { "id", "config_id", "generation", "is_current", "locked_by_id", "keyed_name",
-            "created_on", "created_by_id", "new_version", "major_rev", "is_released", "state", "version", "Relationships" };
+            "created_on", "created_by_id", "new_version", "major_rev", "is_released", "state", "version" };
 
         // The types this server knows as ItemType/Property items when its database is new:
         // "name|v(ersionable)|property:type ..." with s<length> string, i integer, t text, d date,
@@ -561,21 +561,23 @@ namespace Aras.IOM
             }
         }
 
-        private bool LockedByOther(Dictionary<string, string> Row)
+        /// <summary>The row a request names; an error item when there is none or another user holds its lock.</summary>
+        private Item Target(XmlElement Req, out Dictionary<string, string> Row)
         {
+            Row = this.Row(Req.GetAttribute("type"), Req.GetAttribute("id"));
+            if (Row == null)
+                return NotFound(Req.GetAttribute("type"));
             string LockedBy = Row.GetValueOrDefault("locked_by_id");
-            return !string.IsNullOrEmpty(LockedBy) && LockedBy != Inn.getUserID();
+            return !string.IsNullOrEmpty(LockedBy) && LockedBy != Inn.getUserID() ? Error("1", LockedError) : null;
         }
 
         private Item Update(XmlElement Req)
         {
             string Type = Req.GetAttribute("type");
-            string Id = Req.GetAttribute("id");
-            Dictionary<string, string> Row = this.Row(Type, Id);
-            if (Row == null)
-                return NotFound(Type);
-            if (LockedByOther(Row))
-                return Error("1", LockedError);
+            Item Refused = Target(Req, out Dictionary<string, string> Row);
+            if (Refused != null)
+                return Refused;
+            string Id = Row["id"];
             if (IsVersionable(Type) && Req.GetAttribute("version") != "0" && Row.GetValueOrDefault("new_version") != "1")
             {
                 // the first save since the item was locked makes a new generation, which keeps the lock
@@ -634,11 +636,9 @@ namespace Aras.IOM
         private Item Delete(XmlElement Req, bool Purge)
         {
             string Type = Req.GetAttribute("type");
-            Dictionary<string, string> Row = this.Row(Type, Req.GetAttribute("id"));
-            if (Row == null)
-                return NotFound(Type);
-            if (LockedByOther(Row))
-                return Error("1", LockedError);
+            Item Refused = Target(Req, out Dictionary<string, string> Row);
+            if (Refused != null)
+                return Refused;
             Item Deleted = Get(Type, Row["id"]);
             List<string> Ids = !Purge && IsVersionable(Type)
                 ? Rows("SELECT id FROM " + Quote(Table(Type)) + " WHERE config_id = @p0", new object[] { Row["config_id"] }).Select(r => r["id"]).ToList()
@@ -665,11 +665,9 @@ namespace Aras.IOM
         private Item Lock(XmlElement Req, bool Lock)
         {
             string Type = Req.GetAttribute("type");
-            Dictionary<string, string> Row = this.Row(Type, Req.GetAttribute("id"));
-            if (Row == null)
-                return NotFound(Type);
-            if (LockedByOther(Row))
-                return Error("1", LockedError);
+            Item Refused = Target(Req, out Dictionary<string, string> Row);
+            if (Refused != null)
+                return Refused;
             if (Lock != Row.ContainsKey("locked_by_id"))
             {
                 Dictionary<string, string> Values = new Dictionary<string, string> { { "locked_by_id", Lock ? Inn.getUserID() : null } };
@@ -683,11 +681,9 @@ namespace Aras.IOM
         private Item Version(XmlElement Req)
         {
             string Type = Req.GetAttribute("type");
-            Dictionary<string, string> Row = this.Row(Type, Req.GetAttribute("id"));
-            if (Row == null)
-                return NotFound(Type);
-            if (LockedByOther(Row))
-                return Error("1", LockedError);
+            Item Refused = Target(Req, out Dictionary<string, string> Row);
+            if (Refused != null)
+                return Refused;
             if (Row.GetValueOrDefault("is_released") == "1")
             {
                 // a released item starts the next revision
