@@ -49,6 +49,42 @@ namespace PwbServerAddin.Tests
             Assert.Contains("has invalid value 'NEW'", Assert.ThrowsAny<Exception>(() => S.Request("synchronizePart", SyncRequest("S-1", "NEW"))).Message);
         }
 
+        private static string Existing(string Tag, string Class, string Id)
+        {
+            return Id == null ? "<" + Tag + " pdmClass=\"" + Class + "\" pdmStatus=\"NOT_IN_PDM\"/>" : "<" + Tag + " pdmClass=\"" + Class +
+                "\" pdmStatus=\"EXISTING\"><pdmNode><a name=\"Class\">" + Class + "</a><a name=\"OBID\">" + Id + "</a></pdmNode></" + Tag + ">";
+        }
+
+        private static string Child(string Number, string Instance, string Translation, string File = null, string Relation = null)
+        {
+            return "<auxPsnNodeForSync><psnNode><catiaProperties><a name=\"CatiaPartNumber\">" + Number + "</a><a name=\"CatiaFileName\">" + Instance.Split('.')[0] +
+                ".CATPart</a></catiaProperties></psnNode>" + Existing("filePdmNodeForSync", "/CAD/Mechanical/Part", File) +
+                Existing("structRelPdmNodeForSync", "/CAD Structure/Structure", Relation) + "<psnInstanceInformation><catiaProperties><a name=\"CatiaInstanceName\">" +
+                Instance + "</a>" + Matrix(Translation).Replace("<catiaMatrix>", "").Replace("</catiaMatrix>", "") + "</catiaProperties></psnInstanceInformation></auxPsnNodeForSync>";
+        }
+
+        [Fact]
+        public void SynchronizePartWithoutBomStructureLinksChildDocumentsAndRemovesDeletedOnes()
+        {
+            using Session S = new Session();
+            S.Import("<AML><Item type='Variable' action='merge' id='PWB00000000000000000000000000V01'><name>PwbConfigurationItemName</name><value>NoBom</value></Item>" +
+                "<Item type='PwbConfiguration' action='add'><pwb_name>NoBom</pwb_name><Relationships><Item type='PwbConfigurationToSetting' action='add'><related_id>" +
+                "<Item type='PwbSetting' action='add'><pwb_name>UseBomPartStructure</pwb_name><pwb_value>false</pwb_value></Item></related_id></Item></Relationships></Item></AML>");
+            string Main = "<partNumber>P-1</partNumber><mainPsnNodeForSync><psnNode><catiaProperties><a name=\"CatiaPartNumber\">P-1</a>" +
+                "<a name=\"CatiaFileName\">P-1.CATProduct</a></catiaProperties></psnNode>";
+            string Response = S.Request("synchronizePart", Main + Existing("filePdmNodeForSync", "/CAD/Mechanical/Assembly", null) + "</mainPsnNodeForSync><auxPsnNodesForSync>" +
+                Child("C-1", "C-1.1", "10 0 0") + Child("C-1", "C-1.2", "20 0 0") + Child("D-1", "D-1.1", "0 5 0") + "</auxPsnNodesForSync><auxDrwNodesForSync/>");
+            Assert.Equal(new[] { "P-1", "C-1", "D-1" }, Session.Values(Response, "item_number"));
+            List<string> Files = Session.Values(Response, "OBID"), Relations = Session.Values(Response, "OBID", "r");
+            Response = S.Request("synchronizePart", Main + Existing("filePdmNodeForSync", "/CAD/Mechanical/Assembly", Files[0]) + "</mainPsnNodeForSync><auxPsnNodesForSync>" +
+                Child("C-1", "C-1.1", "10 0 0", Files[1], Relations[0]) + Child("DELETED", "D-1.1", "0 5 0", Files[2], Relations[2]) + "</auxPsnNodesForSync><auxDrwNodesForSync/>");
+            Assert.Contains("<relationToDelete>" + Relations[2] + "</relationToDelete>", Response);
+            string Expanded = S.Request("expand", Session.Object(Session.Value(S.Current("/CAD/Mechanical/Assembly", "P-1"), "OBID"), "/CAD/Mechanical/Assembly",
+                "<r><a name=\"Class\">/CAD Structure/Structure</a><a name=\"Relationship\">LeftToRight</a><a name=\"AdditionalInfo\">AsSaved</a></r>"));
+            Assert.Equal(new[] { "C-1.1", "C-1.2" }, Session.Values(Expanded, "pwb_catia_instance_name", "r"));
+            Assert.Equal(new[] { "1 0 0 0 0 1 0 0 0 0 1 0 10 0 0 1", "1 0 0 0 0 1 0 0 0 0 1 0 20 0 0 1" }, Session.Values(Expanded, "pwb_transformation_matrix", "r"));
+        }
+
         [Fact]
         public void SynchronizeSubPartsAddsAndRemovesInstances()
         {
