@@ -12,7 +12,7 @@ namespace Aras.IOM
         public XmlElement node;
         internal List<XmlElement> Nodes;
         internal Innovator Inn;
-        internal string ErrorCode, ErrorString, ErrorDetail = "", ErrorSource = "";
+        internal string ErrorCode, ErrorString;
 
         internal Item(Innovator Inn, XmlElement Node)
         {
@@ -137,8 +137,8 @@ namespace Aras.IOM
 
         public string getErrorCode() { return ErrorCode; }
         public string getErrorString() { return ErrorString; }
-        public string getErrorDetail() { return ErrorDetail; }
-        public string getErrorSource() { return ErrorSource; }
+        public string getErrorDetail() { return ""; }
+        public string getErrorSource() { return ""; }
 
         public Item getItemsByXPath(string XPath)
         {
