@@ -469,14 +469,13 @@ namespace PwbServerAddin.Base
             // try to lock it
             try
             {
-                // SimpleAction throws on an error result; the catch turns any failure into
-                // returning the unchanged item, so a failed lock is not reported to the caller.
+                // SimpleAction throws on an error result; the catch hands the failed lock's
+                // error item back to the caller.
                 return SimpleAction(ThisItem, "lock");
             }
-            catch (Exception )
+            catch (PwbException Ex)
             {
-                //ignores the lock failed, case if the item is alredy locked
-                return ThisItem;
+                return Ex.ErrorItem;
             }          
         }
 

@@ -31,7 +31,9 @@ namespace PwbServerAddin.Tests
                 S.Request("checkOut", Session.Object("X", "Part CAD")));
             string Cad = S.Create(CadClass, "C-2", "Leg model");
             S.Import("<AML><Item type='User' action='add'><login_name>bob</login_name></Item></AML>");
-            S.Request("checkOut", Session.Object(Cad, CadClass), "", S.Connect("bob"));
+            string Response = S.Request("checkOut", Session.Object(Cad, CadClass), "", S.Connect("bob"));
+            Assert.Contains("<pdmMessage type=\"ERROR\">The item is locked by someone else.</pdmMessage>", Response);
+            Assert.DoesNotContain("Locked PDM object", Response);
             S.Request("checkIn", Session.Object(Cad, CadClass), "", S.Connect("bob"));
             Assert.Equal("admin", Session.Value(S.Current(CadClass, "C-2"), "PwbIsCheckedOutBy"));
         }
