@@ -165,7 +165,7 @@ namespace PwbServerAddin
                 Log.WriteLine(exc.StackTrace);
                 
                 // rethrow
-                throw exc;
+                throw;
             }
 
             return ConnectionResult.InnerXml;

@@ -80,6 +80,7 @@ namespace PwbServerAddin.Base
         public Configuration(String Name, Innovator InnovatorObj)
         {
             Item ConfigItem = getMappingConfigurationByName(Name, InnovatorObj);
+            new ArasUtil().CheckItem(ConfigItem);
             getConfiguration(ConfigItem, InnovatorObj);
         }
 
@@ -100,7 +101,7 @@ namespace PwbServerAddin.Base
 
             Item result = innovator.applyAML(strXQuery);
             // Both "not found" and "more than one" come back as an error Item rather than an
-            // exception; getConfiguration then reads properties from that error Item.
+            // exception; the constructor throws it before any property is read.
             if (result == null || result.isError())
             {
                 return innovator.newError("There is no configuration item (PwbConfiguration) with name: [" + Name + "].");

@@ -134,8 +134,12 @@ namespace PwbServerAddin.Base
 
             Item queryResult = InnovatorObj.applyAML(stringBuilder.ToString());
 
-            // If the call returns an error item instead of results, the loop gets no usable
-            // source_id; this method does not check isError.
+            // Error code "0" is an empty result; any other error is thrown.
+            if (queryResult.isError() && queryResult.getErrorCode() != "0")
+            {
+                throw new PwbArasCommon.PwbException("ExpandUtil.ExpandAll -> " + queryResult.getErrorString(), queryResult);
+            }
+
             for(int i = 0; i < queryResult.getItemCount(); i++)
             {
                 var responseItem = queryResult.getItemByIndex(i);

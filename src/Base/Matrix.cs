@@ -54,7 +54,7 @@ namespace PwbServerAddin.Base
             {
                 for (int colIndex = 0; colIndex < _Cols; colIndex++)
                 {
-                    if (result != "")
+                    if (rowIndex != 0 || colIndex != 0)
                     {
                         result += " ";
                     }

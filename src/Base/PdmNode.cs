@@ -239,11 +239,10 @@ namespace PwbServerAddin.Base
 			}
 			set
 			{
-				// A null value removes the PwbInfo entry, and any other value appends one. Setting
-				// a non-null value twice leaves two XML entries, because Add does not replace.
+				// A null value removes the PwbInfo entry, and any other value sets it.
 				if (value != null)
 				{
-					AddPwbInfoAttribute("PwbSupersedes", value);
+					UpdatePwbInfoAttribute("PwbSupersedes", value);
 				}
 				else
 				{
@@ -738,7 +737,7 @@ namespace PwbServerAddin.Base
 			
 			// A classification without a leading slash is qualified with the item type. For
 			// example, type Part with classification "Std" gives "/Part/Std".
-			if ((pdmClass != null) && (false == pdmClass.StartsWith("/")))
+			if (!string.IsNullOrEmpty(pdmClass) && (false == pdmClass.StartsWith("/")))
 			{
 				pdmClass = "/" + itemXmlElement.GetAttribute("type") + "/" + pdmClass;
 			}

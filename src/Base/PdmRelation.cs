@@ -18,8 +18,8 @@ namespace PwbServerAddin.Base
         private PdmObject _SourcePdmObject;
         private PdmObject _TargetPdmObject;
         /// <summary>
-        /// Set only by the constructor that reads the relation from the server; the constructor
-        /// that takes ready objects leaves it false.
+        /// Set by the constructor that reads the relation from the server; for the constructor
+        /// that takes ready objects, GetLatestRelation sets it.
         /// </summary>
         private bool _SourceObjectHasLatestGeneration;
         private Item _SourceObjectWithLatestGeneration;
@@ -152,8 +152,8 @@ namespace PwbServerAddin.Base
                   ref ResponseXmlDoc,
                   ref Log)
         {
-            // No server read happens here, so the generation fields keep their defaults. With the
-            // flag false, GetLatestRelation will look for a newer relation.
+            // No server read happens here; GetLatestRelation reads the source's generations
+            // when it is first called.
             _SourcePdmObject = SourcePdmObject;
             _TargetPdmObject = TargetPdmObject;
 
@@ -228,6 +228,14 @@ namespace PwbServerAddin.Base
         /// <returns></returns>
         public PdmRelation GetLatestRelation()
         {
+            if (_SourceObjectWithLatestGeneration == null)
+            {
+                String SourceObjectGeneration = "";
+                String LatestSourceObjectGeneration = "";
+                _SourceObjectWithLatestGeneration = _ArasUtilObj.GetItemGenerationInfo(_Innovator, _SourcePdmObject.InternalItem.getType(),
+                    _SourcePdmObject.InternalItem.getID(), ref SourceObjectGeneration, ref LatestSourceObjectGeneration);
+                _SourceObjectHasLatestGeneration = (SourceObjectGeneration == LatestSourceObjectGeneration);
+            }
             // When the source is already at its latest generation, this relation is returned
             // unchanged.
             if (SourceObjectHasLatestGeneration)
@@ -527,12 +535,10 @@ namespace PwbServerAddin.Base
             Result.Initialize("");
             foreach (Matrix SimpleCatiaList in AttrList)
             {
-                // The error message reports the expected column count where the input's column
-                // count would be expected.
                 if (SimpleCatiaList.Rows != Rows || SimpleCatiaList.Cols != Cols)
                 {
                     throw new ArgumentException("Operations not supported between these matrix sizes: Result = [" + Rows + "," +
-                        Cols + "] Input = [" + SimpleCatiaList.Rows + "," + Cols + "]");
+                        Cols + "] Input = [" + SimpleCatiaList.Rows + "," + SimpleCatiaList.Cols + "]");
                 }
                 for (int ii = 0; ii < Rows; ii++)
                 {

@@ -92,7 +92,7 @@ namespace PwbServerAddin.Base
             // Only an explicit "false" turns this off; missing, "False" or any other text counts
             // as true.
             if (attrValue == null || attrValue != FALSE){attrValue = TRUE;}
-            AddToSessionInfoHashtable("UseBomPartStructure", attrValue);
+            _SessionInfoHashtable.Add("UseBomPartStructure", attrValue);
             // Multi-quantity relations follow the same normalized value, so both flags are always
             // equal unless a configuration setting named MultiQuantityRelationAllowed overrides
             // this default.

@@ -350,7 +350,7 @@ namespace PwbServerAddin.Base
 
                     // The return value of the child call is ignored; failures deeper down only add
                     // text to expandResultString.
-                    MultiExpand(relationClass, RelationClassification, targetId, targetType, isLeftToRight, expectedObjectClass, ref expandResultString);
+                    MultiExpand(relationClass, RelationClassification, targetId, targetType, isLeftToRight, expectedObjectClass, AdditionalExpandInfo, ref expandResultString);
              }
 
             return true;

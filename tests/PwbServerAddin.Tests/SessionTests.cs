@@ -31,6 +31,11 @@ namespace PwbServerAddin.Tests
             Assert.Contains("<a name=\"CatiaNomenclature\">name||Part</a>", Response);
             Assert.Contains("<a name=\"CatiaUDPNames\">pwb_material</a>", Response);
             Assert.Contains("<a name=\"UserIsStandardPartAdmin\">false</a>", Response);
+            S.Import("<AML><Item type='PwbConfigurationToSetting' action='add'><source_id>PWB00000000000000000000000000C01</source_id><related_id>" +
+                "<Item type='PwbSetting' action='add'><pwb_name>UseBomPartStructure</pwb_name><pwb_value>False</pwb_value></Item></related_id></Item></AML>");
+            Assert.Contains("<a name=\"UseBomPartStructure\">true</a>", S.Request("getPwbSessionInformation"));
+            S.Import("<AML><Item type='Variable' action='merge' id='PWB00000000000000000000000000V01'><name>PwbConfigurationItemName</name><value>Missing</value></Item></AML>");
+            Assert.Equal("There is no configuration item (PwbConfiguration) with name: [Missing].", Assert.ThrowsAny<Exception>(() => S.Request("getPwbSessionInformation")).Message);
         }
 
         [Fact]
