@@ -42,12 +42,10 @@ namespace PwbServerAddin.PdmActions
             // The request must carry its relation as the first "o" child.
             XmlNode RelationDataNode = _RequestFunctionElement.SelectSingleNode(
                 "o"); //relation
-            // If "o" is missing, RelationDataNode is null and building the message throws a
-            // NullReferenceException instead of the ArgumentException.
             if (RelationDataNode is XmlElement == false)
             {
                 throw new ArgumentException(
-                    "Cannot load left object: Node + '" + RelationDataNode.OuterXml + "' is not an XmlElement");
+                    "Cannot load left object: Node + '" + (RelationDataNode == null ? "" : RelationDataNode.OuterXml) + "' is not an XmlElement");
             }
             RelationInputData RelationData = new RelationInputData(
                 (XmlElement)RelationDataNode);
@@ -128,9 +126,9 @@ namespace PwbServerAddin.PdmActions
             #endregion handle versioning automatically.
 
             #region handle docstructure instance name automatically.
-            // This compares the request's class as sent, while the BOM check further down compares
-            // the mapped main class.
-            if (RelationData.Class == GetSessionInfo().GetDocStructRelationType())
+            // Main classes are compared, so every sub-class of the document structure relation
+            // gets an instance name.
+            if (RelationType == _PdmNodeUtilObj.GetPdmMainClass(GetSessionInfo().GetDocStructRelationType()))
             {
                 string InstanceNameFieldName = GetSessionInfo().GetCatiaDocStructInstanceNameAttr();
                 if (!Attributes.ContainsKey(InstanceNameFieldName))

@@ -277,7 +277,10 @@ namespace PwbServerAddin.PdmActions
 
             // The saved search has to be locked before the "update" apply can succeed.
             _ArasUtilObj.LockItem(_Innovator, SavedQuery);
-            return SavedQuery.apply("update");
+            Item UpdateResult = SavedQuery.apply("update");
+            // The lock is given back whether the update worked or not.
+            _ArasUtilObj.UnlockItem(_Innovator, "SavedSearch", SavedQuery.getID());
+            return UpdateResult;
         }
 
         private void AddUpdateCriteriaToItem(ICollection<Criteria> InputCriteria, ref Item ItemObj)

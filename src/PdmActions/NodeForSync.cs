@@ -25,12 +25,13 @@ namespace PwbServerAddin.PdmActions
         }
         
         /// <summary>
-        /// This form does not store PdmNodeObj, and the request element stays null.
+        /// This form keeps PdmNodeObj; the request element stays null.
         /// </summary>
         public NodeForSync(PdmNode PdmNodeObj, Innovator InnovatorObj, PdmSessionInfo PdmSessionInfoObj, ref XmlElement ResponseFunctionXmlElement, 
                            ref List<UserMessage> UserMessages, ref TempFileWriter Log) :
              base(InnovatorObj, PdmSessionInfoObj, ref ResponseFunctionXmlElement, ref Log)
         {
+            _PdmNode = PdmNodeObj;
             _UserMessages = UserMessages;
         }
     }

@@ -489,6 +489,7 @@ namespace PwbServerAddin.PdmActions
 			PdmItem.setProperty("native_file","");
 			PdmItem.setProperty("version","0");
 			PdmItem = PdmItem.apply("update");
+			new ArasUtil().CheckItem(PdmItem);
 			PdmObj.Refresh();
 			// The cache is swapped so that GetPdmObject and the key below refer to the new
 			// generation.

@@ -375,18 +375,19 @@ namespace PwbServerAddin.PdmActions
             {
                 ParentPdmObj = _FilePdmNode.GetPdmObject();
             }
+            PdmNodeForSync ParentPdmNode = IsBOM() ? _PartPdmNode : _FilePdmNode;
 
             //If a new version is to be created, then create it:
             if (ParentPdmObj.CreateNewVersion && ParentPdmObj.IsVersioningEnabled())
             {
                 PdmObject NewPdmObj = ParentPdmObj.CreateNewGeneration(true);
 
-                // Without a new revision, the part node takes over the new generation in place.
-                // With a new revision, the relations superseded by it are recorded as newly
+                // Without a new revision, the parent's node takes over the new generation in
+                // place. With a new revision, the relations superseded by it are recorded as newly
                 // created, so they are handled with the rest of this transaction.
                 if (!ParentPdmObj.IsNewRevisionCreated())
                 {
-                    _PartPdmNode.ReplacePdmObject(ref NewPdmObj);
+                    ParentPdmNode.ReplacePdmObject(ref NewPdmObj);
                 }
                 else
                 {
@@ -396,9 +397,7 @@ namespace PwbServerAddin.PdmActions
 
                     _NewlyCreatedPdmRels.AddRange(SupersededRelations);
                 }
-                // This registers whatever the part node holds after the step above. When a new
-                // revision was created, that is still the part node's previous object.
-                _NewlyCreatedPdmObjs.Add(_PartPdmNode.GetPdmObject());
+                _NewlyCreatedPdmObjs.Add(NewPdmObj);
 
                 // From here on the relation is attached to the new generation, not to the object
                 // it came from.
@@ -506,10 +505,13 @@ namespace PwbServerAddin.PdmActions
                     _UserMessages.Add(new UserMessage("Standard part PDM item exists, querying for it.", MessageType.Information));
                     _PartPdmNode.QueryExistingStandardPart(_PsnNode, _PartNumber);
 
-                    _UserMessages.Add(new UserMessage("Standard part file PDM item exists, expanding for it.", MessageType.Information));
                     // Expanding the existing document usually leaves the file node no longer NOT_IN_PDM,
                     // in which case the block below is skipped.
-                    _FilePdmNode.ExpandExistingDocument(_PartPdmNode);
+                    if (_FilePdmNode != null)
+                    {
+                        _UserMessages.Add(new UserMessage("Standard part file PDM item exists, expanding for it.", MessageType.Information));
+                        _FilePdmNode.ExpandExistingDocument(_PartPdmNode);
+                    }
                 }
             }
 
@@ -582,7 +584,10 @@ namespace PwbServerAddin.PdmActions
             _XmlTag = XmlTag;
 
             //A bit of cosmetic touch-up:
-            _FilePdmNode.XmlTag = "auxFilePdmNodeForSync";
+            if (_FilePdmNode != null)
+            {
+                _FilePdmNode.XmlTag = "auxFilePdmNodeForSync";
+            }
         }
 
         public bool HasBeenDeletedInCatia()

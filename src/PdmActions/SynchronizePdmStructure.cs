@@ -361,6 +361,7 @@ namespace PwbServerAddin.PdmActions
             {
                 this.AddMessageToUser(ChildNode.StructRelNode.PdmClass + " object does not exist. Delete not possible.",
                                       MessageType.Warning);
+                return;
             }
 
             base.DeleteInstanceRelation(instanceItem, RemoveFromClient);

@@ -270,7 +270,7 @@ namespace PwbServerAddin.PdmActions
                 // One delete element can name several instances, which are all removed from the
                 // same relation.
                 string[] InstanceNamesToDelete = ParseMultiQuantityString(anInstanceNameToDelete);
-                _Log.WriteLine("'" + oldChildPartId + "' / '" + oldChildPartClass + "' / InstanceNameToDelete:'" + InstanceNamesToDelete + "'");
+                _Log.WriteLine("'" + oldChildPartId + "' / '" + oldChildPartClass + "' / InstanceNameToDelete:'" + anInstanceNameToDelete + "'");
 
                 RemoveBomInstanceFromPartToPartRel(InstanceNamesToDelete, BomPartToPartObj);
                 
@@ -430,7 +430,7 @@ namespace PwbServerAddin.PdmActions
 
         private void RemoveBomInstanceFromPartToPartRel(string[] InstanceNames, P.PdmRelation BomPartToPartObj)
         {
-            _Log.WriteLine("SynchronizeSubParts.RemoveBomInstanceFromPartToPartRel -> removing instance '" + InstanceNames + "' from BOM part-to-part relation");
+            _Log.WriteLine("SynchronizeSubParts.RemoveBomInstanceFromPartToPartRel -> removing instance '" + string.Join(",", InstanceNames) + "' from BOM part-to-part relation");
             _UserMessages.Add(new UserMessage("Removing instance from BOM part-to-part relation.", P.MessageType.Information));
             
             // All BOM instances of the relation are fetched and matched by their instance names.
@@ -438,7 +438,7 @@ namespace PwbServerAddin.PdmActions
 
             if (itemWithAffectedRelation.isError())
             {
-                throw new PA.PwbException("SynchronizeSubParts.RemoveBomInstanceFromPartToPartRel (" + InstanceNames + ") -> " + itemWithAffectedRelation.getErrorString());
+                throw new PA.PwbException("SynchronizeSubParts.RemoveBomInstanceFromPartToPartRel (" + string.Join(",", InstanceNames) + ") -> " + itemWithAffectedRelation.getErrorString());
             }
             
             // Look for the element with the connection id and remove all other configurations
@@ -494,6 +494,7 @@ namespace PwbServerAddin.PdmActions
                 if (relationshipItem.isError())
                 {
                     AddErrorMessageToUser(relationshipItem);
+                    return;
                 }
                 
                 SyncPdmUtil SyncPdmUtilObj = new SyncPdmUtil();

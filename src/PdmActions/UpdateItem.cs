@@ -30,11 +30,9 @@ namespace PwbServerAddin.PdmActions
                 ObjectUpdate = false;
                 InputNode = _RequestFunctionElement.SelectSingleNode("r");
             }
-            // If neither "o" nor "r" exists, InputNode is null here and building the message
-            // throws a NullReferenceException rather than the ArgumentException.
             if (!(InputNode is XmlElement))
             {
-                throw new ArgumentException("The XmlNode '" + InputNode.OuterXml + "' is not an XmlElement.");
+                throw new ArgumentException("The XmlNode '" + (InputNode == null ? "" : InputNode.OuterXml) + "' is not an XmlElement.");
             }
 
             if (ObjectUpdate)

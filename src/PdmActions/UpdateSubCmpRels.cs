@@ -81,9 +81,6 @@ namespace PwbServerAddin.PdmActions
 										         P.PdmObject newestChildObj = new P.PdmObject(_Innovator, GetSessionInfo(), ref currentGen, ref _ResponseXmlDoc, ref _Log);
                                
                                  P.PdmRelation newPdmRel;
-                                 // The old relation is deleted before the new one is made, so if
-                                 // creation fails the child is left with no relation to this
-                                 // parent.
                                  CopyRelation(
                                     childObject, 
                                     relatedChildPdmObj,
@@ -166,13 +163,6 @@ namespace PwbServerAddin.PdmActions
             if (string.IsNullOrEmpty(iClassification) == false)  //#072
             { dlcProps.Add("classification", iClassification); }
 
-            if (DeleteOldRelation)
-            {
-                // With ignoreError false, a failed delete stops the copy before any new relation
-                // is created.
-                DeleteInstanceRelation(ExistingPdmRel.InternalItem, /*ignoreError*/ false);
-            }
-
             string mainClass = GetSessionInfo().GetCatiaDocStructMainClass();
             
             // Versioning False creates the relation on this parent itself and does not start a new
@@ -185,6 +175,9 @@ namespace PwbServerAddin.PdmActions
 
             if (DeleteOldRelation)
             {
+                // The old relation is deleted only once the new one exists, so a failed creation
+                // leaves it in place; a failed delete only adds a warning.
+                DeleteInstanceRelation(ExistingPdmRel.InternalItem, /*RemoveFromClient*/ false);
                 AddMessageToUser(
                     "Moved relation from " + RelatedChildPdmObj.GetIdentifyingName() + " (" + RelatedChildPdmObj.GetVersion() + ") to " + 
                     NewestChildPdmObj.GetIdentifyingName() + " (" + NewestChildPdmObj.GetVersion() + ")", P.MessageType.Information);

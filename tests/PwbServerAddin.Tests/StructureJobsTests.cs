@@ -55,6 +55,7 @@ namespace PwbServerAddin.Tests
             Assert.Equal("C-2.2", Session.Value(Second, "pwb_catia_instance_name", "r"));
             Assert.Equal(Session.Value(First, "OBID"), Session.Value(Second, "PwbSupersedes"));
             Assert.NotEqual(Session.Value(First, "OBID"), Session.Value(Second, "OBID"));
+            Assert.Equal("C-2.3", Session.Value(S.Relate("CAD Structure", Session.Value(Second, "OBID"), CadAssembly, Right, CadPart), "pwb_catia_instance_name", "r"));
         }
 
         [Fact]
@@ -113,6 +114,7 @@ namespace PwbServerAddin.Tests
             Dictionary<string, string> Ids = Product(S);
             string Newer = Session.Value(S.Request("updateItem", Session.Object(Ids["C-2"], CadPart, "<d><a name=\"name\">Leg model 2</a></d>")), "OBID");
             Assert.DoesNotContain("<r>", S.Request("updateSubCmpRels", Session.Object(Ids["C-1"], CadAssembly)));
+            S.Request("checkIn", Session.Object(Ids["C-1"], CadAssembly));
             string Response = S.Request("updateSubCmpRels", Session.Object(Ids["C-1"], CadAssembly), "information=\"-\"");
             Assert.Contains("Moved relation from C-2 (A.1) to C-2 (A.2)", Response);
             Assert.Contains(Newer, Session.Values(Response, "OBID"));

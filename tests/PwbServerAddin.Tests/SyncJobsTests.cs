@@ -37,6 +37,10 @@ namespace PwbServerAddin.Tests
             Assert.Equal("Steel", Session.Value(Part, "pwb_material"));
             Assert.Equal(new[] { "S-1" }, Session.Values(S.Request("expand", Session.Object(Session.Value(Part, "OBID"), "/Part/Assembly",
                 "<r><a name=\"Class\">Part CAD</a><a name=\"Relationship\">LeftToRight</a></r>")), "item_number").GetRange(0, 1));
+            Response = S.Request("synchronizePart", SyncRequest("S-1").Replace("isBom=\"true\"", "isBom=\"true\" isStandardPart=\"true\"")
+                .Replace("<filePdmNodeForSync pdmClass=\"/CAD/Mechanical/Assembly\" pdmStatus=\"NOT_IN_PDM\"/>", ""));
+            Assert.Contains("<transactionStatus>SUCCEEDED</transactionStatus>", Response);
+            Assert.Equal(Session.Value(Part, "OBID"), Session.Value(Response, "OBID"));
         }
 
         [Fact]
@@ -58,7 +62,7 @@ namespace PwbServerAddin.Tests
         private static string Child(string Number, string Instance, string Translation, string File = null, string Relation = null)
         {
             return "<auxPsnNodeForSync><psnNode><catiaProperties><a name=\"CatiaPartNumber\">" + Number + "</a><a name=\"CatiaFileName\">" + Instance.Split('.')[0] +
-                ".CATPart</a></catiaProperties></psnNode>" + Existing("filePdmNodeForSync", "/CAD/Mechanical/Part", File) +
+                ".CATPart</a></catiaProperties></psnNode>" + (File == "" ? "" : Existing("filePdmNodeForSync", "/CAD/Mechanical/Part", File)) +
                 Existing("structRelPdmNodeForSync", "/CAD Structure/Structure", Relation) + "<psnInstanceInformation><catiaProperties><a name=\"CatiaInstanceName\">" +
                 Instance + "</a>" + Matrix(Translation).Replace("<catiaMatrix>", "").Replace("</catiaMatrix>", "") + "</catiaProperties></psnInstanceInformation></auxPsnNodeForSync>";
         }
@@ -83,6 +87,9 @@ namespace PwbServerAddin.Tests
                 "<r><a name=\"Class\">/CAD Structure/Structure</a><a name=\"Relationship\">LeftToRight</a><a name=\"AdditionalInfo\">AsSaved</a></r>"));
             Assert.Equal(new[] { "C-1.1", "C-1.2" }, Session.Values(Expanded, "pwb_catia_instance_name", "r"));
             Assert.Equal(new[] { "1 0 0 0 0 1 0 0 0 0 1 0 10 0 0 1", "1 0 0 0 0 1 0 0 0 0 1 0 20 0 0 1" }, Session.Values(Expanded, "pwb_transformation_matrix", "r"));
+            Response = S.Request("synchronizePart", Main + Existing("filePdmNodeForSync", "/CAD/Mechanical/Assembly", Session.Value(S.Current("/CAD/Mechanical/Assembly", "P-1"), "OBID")) +
+                "</mainPsnNodeForSync><auxPsnNodesForSync>" + Child("DELETED", "C-1.2", "20 0 0", "", Relations[1]) + "</auxPsnNodesForSync><auxDrwNodesForSync/>");
+            Assert.Contains("<relationToDelete>" + Relations[1] + "</relationToDelete>", Response);
         }
 
         [Fact]
@@ -126,6 +133,21 @@ namespace PwbServerAddin.Tests
             Assert.Equal("Alu", Session.Value(Part, "pwb_material"));
             Assert.Contains("array lengths not equal", Assert.ThrowsAny<Exception>(() => S.Request("updatePdmFileData", Session.Object(Rod, "/Part/Component",
                 "<catiaProperties><a name=\"CatiaUDPNames\">{pwb_material}</a><a name=\"CatiaUDPValues\">{Alu}{x}</a></catiaProperties>"))).Message);
+            string Cad = S.Create("/CAD/Mechanical/Part", "C-1", "Rod model"), Both = "<catiaProperties><a name=\"CatiaNomenclature\">Rod C</a><a name=\"CatiaDefinition\">Round</a></catiaProperties>";
+            Response = S.Request("updatePdmFileData", Session.Object(Cad, "/CAD/Mechanical/Part", Both) + Session.Object(Session.Value(Part, "OBID"), "/Part/Component", Both));
+            Assert.Equal(new[] { "Round", "Rod C" }, new[] { Session.Value(Response, "description"), Session.Value(S.Current("/Part/Component", "B-1"), "name") });
+        }
+
+        [Fact]
+        public void UpdatePdmFileDataAfterUploadOfARevisedItemAsksForNoNewVersion()
+        {
+            using Session S = new Session();
+            string Cad = S.Create("/CAD/Mechanical/Part", "C-1", "Rod model");
+            foreach (string Function in new[] { "promote", "promote", "revise" })
+                S.Request(Function, Session.Object(Cad, "/CAD/Mechanical/Part"));
+            string Response = S.Request("updatePdmFileData", "<o PwbCreateNewVersion=\"true\">" + Session.Object(Cad, "/CAD/Mechanical/Part").Substring(3), "information=\"UpdateAfterFileUpload\"");
+            Assert.Contains("A new revision of the item \"C-1\" exists.", Response);
+            Assert.Equal("False", Session.Value(Response, "PwbCreateNewVersion"));
         }
     }
 }

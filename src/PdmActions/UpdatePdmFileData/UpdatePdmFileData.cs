@@ -182,6 +182,7 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                 }
 
                 PdmObject resultPdmObject = new PdmObject(_Innovator, GetSessionInfo(), ref refreshedItem, ref _ResponseXmlDoc, ref _Log);
+                resultPdmObject.CreateNewVersion = tempTuple.CreateNewVersion;
 
                 // A different id means a newer generation or revision was found for the item.
                 if (refreshedItem.getID() != oldItemId)
@@ -214,8 +215,6 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                         resultPdmObject.PwbSupersedes = oldItemId;
                     }
                 }
-
-                resultPdmObject.CreateNewVersion = tempTuple.CreateNewVersion;
 
                 // Standard part files need a manual copy after an update, so the user is told.
                 if (resultPdmObject.IsStandardPart() && IsCalledDuringUpdate())
@@ -552,7 +551,7 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
 
                 Item referencedDoc = pdmPart.GetFileItemOfPart();
 
-                if (referencedDoc.isError())
+                if (referencedDoc != null && referencedDoc.isError())
                 {
                     _Log.WriteLine(_ArasUtilObj.GetErrorMessage(referencedDoc));
                 }
@@ -566,7 +565,7 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
             {
                 Item referencedPart = GetPartFromFile(_Innovator, PdmObjItem);
 
-                if (referencedPart.isError())
+                if (referencedPart != null && referencedPart.isError())
                 {
                     _Log.WriteLine(_ArasUtilObj.GetErrorMessage(referencedPart));
                 }
