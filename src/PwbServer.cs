@@ -31,9 +31,9 @@ namespace PwbServerAddin
 
                 // Looking up the user adds a query per request and throws when the user item is
                 // missing, but only while logging is on.
-                Item UserLoge = InnovatorObj.getItemById("User", CurrentUserId);
-                Util.CheckItem(UserLoge, "Object of type User does not exist.");
-                string CurrentUserName = UserLoge.getProperty("login_name");
+                Item UserItem = InnovatorObj.getItemById("User", CurrentUserId);
+                Util.CheckItem(UserItem, "Object of type User does not exist.");
+                string CurrentUserName = UserItem.getProperty("login_name");
 
                 LogFileName += CurrentUserName;
                 LogFileName += ".txt";

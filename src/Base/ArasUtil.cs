@@ -965,7 +965,6 @@ namespace PwbServerAddin.Base
             string ErrorCode = ErrorItemObj.getErrorCode();
             string ErrorString = ErrorItemObj.getErrorString();
             string ErrorDetail = ErrorItemObj.getErrorDetail();
-            string ErrorSource = ErrorItemObj.getErrorSource();
             string Message = ErrorString + " (" +
                 " code:\"" + ErrorCode + "\", " +
                 "detail:\"" + ErrorDetail + "\"" +
@@ -1055,7 +1054,7 @@ namespace PwbServerAddin.Base
         internal void PreLoadData(Innovator InnovatorObj, PdmSessionInfo PdmSessionInfoObj, ICollection<PdmObject> Objects)
         {
 
-            var config_InnerDrawingMapping = new Dictionary<string, PdmObject>();
+            var DeferredPartObjects = new Dictionary<string, PdmObject>();
             var bomObjType = PdmSessionInfoObj.GetArasBomObjectType();
             var fileMappingExists = PdmSessionInfoObj.ConfigHasFileAttributeMapping();
             foreach (PdmObject po in Objects)
@@ -1066,7 +1065,7 @@ namespace PwbServerAddin.Base
                 if (po.InternalItem.getType() == bomObjType && fileMappingExists != false)
                 {
                     // Keyed by item id, so two objects with the same id throw on Add.
-                    config_InnerDrawingMapping.Add(po.InternalItem.getID(), po);
+                    DeferredPartObjects.Add(po.InternalItem.getID(), po);
                 }
                 else
                 {
@@ -1076,11 +1075,11 @@ namespace PwbServerAddin.Base
 
             // Nothing was deferred, so the batch query below is skipped; an empty id list would
             // otherwise build "IN ()", which is not valid SQL.
-            if (config_InnerDrawingMapping.Count == 0)
+            if (DeferredPartObjects.Count == 0)
                 return;
 
             //expand all parts in one go so the database is not queried per part
-            ICollection<String> PartsToExpand = config_InnerDrawingMapping.Keys;
+            ICollection<String> PartsToExpand = DeferredPartObjects.Keys;
             // All deferred part ids go into a single SQL call instead of one query per part; the
             // result rows carry source_id (the part) and expanded_id (the CAD item picked for it).
             Item Res = GetExpandPartCadRelations(InnovatorObj, PartsToExpand);
@@ -1088,17 +1087,17 @@ namespace PwbServerAddin.Base
 
             // The dictionary must contain CATDrawingType and CatiaFileType; a missing key throws
             // KeyNotFoundException.
-            String NativeCADType = PdmSessionInfoObj.GetSessionInfoDictionary()["CATDrawingType"];
+            String DrawingType = PdmSessionInfoObj.GetSessionInfoDictionary()["CATDrawingType"];
             for (int i = 0; i < Res.getItemCount(); i++)
             {
-                Item DirectCADItem = Res.getItemByIndex(i);
+                Item PartCadRow = Res.getItemByIndex(i);
                 String originalCADType = PdmSessionInfoObj.GetSessionInfoDictionary()["CatiaFileType"];
-                String DirectPartId = DirectCADItem.getProperty("expanded_id");
-                String originalPartId = DirectCADItem.getProperty("source_id");
+                String ExpandedCadId = PartCadRow.getProperty("expanded_id");
+                String originalPartId = PartCadRow.getProperty("source_id");
 
                 // The CAD item is fetched by expanded_id, not by related_id, so the load data
                 // comes from the CAD item the query chose for that part's configuration.
-                Item CadDocument = InnovatorObj.getItemById(originalCADType, DirectPartId);
+                Item CadDocument = InnovatorObj.getItemById(originalCADType, ExpandedCadId);
                 CheckItem(CadDocument, "Object of type " + originalCADType + " does not exist.");
                 // The classification is prefixed with "/" and the CAD type to form a path, for
                 // example "/CAD/Drawing", so it can be compared directly with the configured
@@ -1107,12 +1106,12 @@ namespace PwbServerAddin.Base
 
                 // CAD items whose path equals the drawing type never supply load data; a deferred
                 // part that only has such rows keeps no load data from this method.
-                if (classification != NativeCADType)
+                if (classification != DrawingType)
                 {//take it from the related data node
                     PdmObject poToPutLoadData;
                     // TryGetValue is used because a row may reference a part that was not
                     // deferred; if several rows match the same part, the last matching row wins.
-                    if (config_InnerDrawingMapping.TryGetValue(originalPartId, out poToPutLoadData))
+                    if (DeferredPartObjects.TryGetValue(originalPartId, out poToPutLoadData))
                     {
                         poToPutLoadData.SetLoadData(poToPutLoadData.InternalItem, CadDocument);
                     }

@@ -106,9 +106,9 @@ namespace PwbServerAddin.Base
 
             string relationshipAML = MultiExpandAML(RelationType, RelatedType, levels);
             string resultAML = String.Format(itemAML, SecurityElement.Escape(SourceType), SecurityElement.Escape(SourceId), relationshipAML);
-            Item itemAML2 = InnovatorObj.newItem();
-            itemAML2.loadAML(resultAML);
-            Item resultItem = itemAML2.apply();
+            Item requestItem = InnovatorObj.newItem();
+            requestItem.loadAML(resultAML);
+            Item resultItem = requestItem.apply();
 
             return resultItem;
         }

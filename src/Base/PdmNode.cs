@@ -378,7 +378,7 @@ namespace PwbServerAddin.Base
 			// earlier build.
 			Clear();
 			// Add all properties of the item to the response xml as pdm attributes
-			XmlElement itemXmlElement = (XmlElement) InternalItem.node;
+			XmlElement itemXmlElement = InternalItem.node;
 			// Each child element of the item becomes a PDM attribute. A non-empty keyed_name is
 			// preferred over the inner text, so references show their readable name rather than an
 			// id.
@@ -444,9 +444,9 @@ namespace PwbServerAddin.Base
 					lockedById = InternalItem.getProperty("locked_by_id");
 				}
 				
-				Aras.IOM.Item me = _PdmSessionInfo.GetUserById(lockedById);
-				string ssoUserId = me.getProperty("login_name");
-				AddPwbInfoAttribute("PwbIsCheckedOutBy", ssoUserId);
+				Aras.IOM.Item lockedByUser = _PdmSessionInfo.GetUserById(lockedById);
+				string lockedByLoginName = lockedByUser.getProperty("login_name");
+				AddPwbInfoAttribute("PwbIsCheckedOutBy", lockedByLoginName);
 			}
 
 			// A standard part may be edited or checked out only by a standard part admin. Check-in
@@ -534,7 +534,7 @@ namespace PwbServerAddin.Base
 				return;
 			}
 
-			XmlElement itemXmlElement = (XmlElement) InternalItem.node;
+			XmlElement itemXmlElement = InternalItem.node;
 			if (null == itemXmlElement)
 			{
 				Log("PdmNode.PrintItemAttribtes -> _Item is not a valid XmlElement !");
@@ -724,7 +724,7 @@ namespace PwbServerAddin.Base
 
 		protected string GetPdmClassInternal()
 		{
-			XmlElement itemXmlElement = (XmlElement) InternalItem.node;
+			XmlElement itemXmlElement = InternalItem.node;
 			if (null == itemXmlElement)
 			{
 				Log("PdmNode.GetPdmClassInternal -> _Item is not a valid XmlElement, returning no type !");

@@ -148,8 +148,7 @@ namespace PwbServerAddin.Base
             // the returned item with isError.
             try
             {
-                Item icin = PdmRel.Delete();
-                return icin;
+                return PdmRel.Delete();
             }
             catch (PwbException pwbe)
             {

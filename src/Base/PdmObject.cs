@@ -280,18 +280,18 @@ namespace PwbServerAddin.Base
             }
             if (AddPdmClass)
             {
-                string values = "";
+                string pdmMainClass = "";
                 string subClass = "";
-                GetPdmClassInformation(ref values, ref subClass);
-                // A non-empty subclass takes precedence in the name suffix; otherwise the class
-                // values are appended. For example, name N with subclass S gives "N (S)".
+                GetPdmClassInformation(ref pdmMainClass, ref subClass);
+                // A non-empty subclass takes precedence in the name suffix; otherwise the main
+                // class is appended. For example, name N with subclass S gives "N (S)".
                 if (subClass != string.Empty)
                 {
                     name = name + " (" + subClass + ")";
                 }
                 else
                 {
-                    name = name + " (" + values + ")";
+                    name = name + " (" + pdmMainClass + ")";
                 }
             }
             return name;
@@ -304,16 +304,16 @@ namespace PwbServerAddin.Base
         {
             string mainClass = "";
             string subClass = "";
-            string values = "";
-            GetPdmClassInformation(ref  mainClass, ref  subClass, ref  values);
+            string classInfo = "";
+            GetPdmClassInformation(ref  mainClass, ref  subClass, ref  classInfo);
             String attributeName = GetSessionInfoObj().GetStdPartAttr(mainClass);
-            String stdPartVales = GetSessionInfoObj().GetStdPartAttrValue(mainClass);
+            String stdPartValue = GetSessionInfoObj().GetStdPartAttrValue(mainClass);
             // A class without a configured standard-part attribute is never a standard part.
             // Otherwise the attribute must equal the configured value exactly.
             if (attributeName != null)
             {
                 string value = GetPdmAttrVal(attributeName);
-                bool isStdPart = value == stdPartVales;
+                bool isStdPart = value == stdPartValue;
                 return isStdPart;
             }
             return false;
@@ -390,8 +390,8 @@ namespace PwbServerAddin.Base
             // ----- identifying name -----
             string mainClass = "";
             string subClass = "";
-            string values = "";
-            GetPdmClassInformation(ref mainClass, ref subClass, ref values);
+            string classInfo = "";
+            GetPdmClassInformation(ref mainClass, ref subClass, ref classInfo);
 
             // Bom Part
             if (mainClass == GetSessionInfoObj().GetArasBomObjectType())
@@ -426,7 +426,7 @@ namespace PwbServerAddin.Base
                     // Without an XML node, the method returns here. The archive info,
                     // standard-part flags, attribute lists and version info below are then never
                     // added.
-                    XmlElement itemXmlElement = InternalItem.node as XmlElement;
+                    XmlElement itemXmlElement = InternalItem.node;
                     if( itemXmlElement == null )
                     {
                         _Log.WriteLine("PdmObject.AddSpecificPwbInfoAttributes -> Item is not a valid XmlElement !");
@@ -881,7 +881,7 @@ namespace PwbServerAddin.Base
             _Log.WriteLine("PdmObject.PerformAction ({0})", ActionName);
 
             // save for pre-delete call
-            PwbServerAddin.Base.PdmObject.Action performActionEnum;
+            Action performActionEnum;
             try
             {
                 // Enum.Parse also accepts numeric strings such as "42". The IsDefined check turns
@@ -1634,15 +1634,15 @@ namespace PwbServerAddin.Base
             // get actual parameter name e.g. Part_Name --> name --> Part.name
             // .property.name.label contains "Part Name" of request casa_name -> "Part.casa_name"
             string attrName = GetSessionInfoObj().GetMappedAttrName(PropertyName);
-            string strings = "<AML><Item type=\"Property\" action=\"get\" select=\"keyed_name,label\">";
-            strings += "<source_id><Item type=\"ItemType\" action=\"get\" select=\"keyed_name,label\"><keyed_name condition=\"eq\">";
+            string amlQuery = "<AML><Item type=\"Property\" action=\"get\" select=\"keyed_name,label\">";
+            amlQuery += "<source_id><Item type=\"ItemType\" action=\"get\" select=\"keyed_name,label\"><keyed_name condition=\"eq\">";
             // Both values are XML-escaped before being placed in the AML, so characters such as
             // '<' or '&' in a type or property name cannot break the query.
-            strings += System.Security.SecurityElement.Escape(PdmType) + "</keyed_name></Item></source_id>";
-            strings += "<name condition=\"eq\">";
-            strings += System.Security.SecurityElement.Escape(attrName) + "</name></Item></AML>";
+            amlQuery += System.Security.SecurityElement.Escape(PdmType) + "</keyed_name></Item></source_id>";
+            amlQuery += "<name condition=\"eq\">";
+            amlQuery += System.Security.SecurityElement.Escape(attrName) + "</name></Item></AML>";
 
-            Item resultRow = InnovatorObj.applyAML(strings);
+            Item resultRow = InnovatorObj.applyAML(amlQuery);
 
             // Any failed or empty lookup falls back to the given property name, so callers always
             // get some display name.

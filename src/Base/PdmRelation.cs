@@ -574,14 +574,14 @@ namespace PwbServerAddin.Base
             // only set what has changed!
             IDictionary<string, string> AttributesToSet = GetChangedAttributes(Attributes);
 
-            Item Item = _Innovator.newItem(GetPdmMainClass(), "update");
-            Item.setID(InternalItem.getID());
+            Item RequestItem = _Innovator.newItem(GetPdmMainClass(), "update");
+            RequestItem.setID(InternalItem.getID());
             foreach (KeyValuePair<string, string> item in AttributesToSet)
             {
-                Item.setProperty(item.Key, item.Value);
+                RequestItem.setProperty(item.Key, item.Value);
                 AttrsChanged.Add(item.Key);
             }
-            Result = Item.apply();
+            Result = RequestItem.apply();
             // On an error, this node is returned unchanged, and the caller reads the error from
             // Result.
             if (Result.isError())

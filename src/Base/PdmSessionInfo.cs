@@ -231,7 +231,6 @@ namespace PwbServerAddin.Base
                 udpDisplayNames += userAttribute.CatiaLabel;
                 udpDisplayNames += j < _ActiveConfigurationObj.UserAttributes.Count - 1 ? "," : "";
 
-                string ConfigString = GetAttrMappingConfigString(userAttribute);
                 // Keyed by the Innovator name, unlike standard attributes, which are keyed by
                 // their CATIA name.
                 _SessionInfoHashtable.Add(userAttribute.InnovatorName, GetAttrMappingConfigString(userAttribute));
@@ -316,8 +315,8 @@ namespace PwbServerAddin.Base
         /// </summary>
         public bool IsAttrMappingDirectionToAras(string CatiaAttributeName)
         {
-            string sd = GetAttrUpdateDirection(CatiaAttributeName);
-            switch (sd)
+            string updateDirection = GetAttrUpdateDirection(CatiaAttributeName);
+            switch (updateDirection)
             {
                 case "PdmToCad":
                     return false;
@@ -327,7 +326,7 @@ namespace PwbServerAddin.Base
                 case "":
                     return true;
                 default:
-                    throw new PwbArasCommon.PwbException("PdmSessionUtil.TransformAttrMappingDirectionString -> invalid input string '" + sd + "' !");
+                    throw new PwbArasCommon.PwbException("PdmSessionUtil.TransformAttrMappingDirectionString -> invalid input string '" + updateDirection + "' !");
             }
         }
 
@@ -475,9 +474,9 @@ namespace PwbServerAddin.Base
 
         public bool IsCMIArchiveType(string PdmMainClass, string PdmSubClass)
         {
-            string s1 = "/" + PdmMainClass + "/" + PdmSubClass;
-            string s = GetSessionInfoDictionary()["CMIArchiveType"];
-            bool result = s1 == s;
+            string pdmClass = "/" + PdmMainClass + "/" + PdmSubClass;
+            string archiveType = GetSessionInfoDictionary()["CMIArchiveType"];
+            bool result = pdmClass == archiveType;
 
             return result;
         }

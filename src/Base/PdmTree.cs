@@ -158,14 +158,14 @@ namespace PwbServerAddin.Base
         {
             if (resolution == "")
                 resolution = "AsSaved";
-            string classificationHtml = String.IsNullOrEmpty(RelationClassification) ? "" :
+            string classificationAml = String.IsNullOrEmpty(RelationClassification) ? "" :
                 "        <classification condition='eq'>" + SecurityElement.Escape(RelationClassification) + "</classification>";
 
             // Asks for parents (source_id) of the CAD item, i.e. a where-used step through the
             // resolved structure.
             string strXQuery = "<AML><Item type='" + SecurityElement.Escape(SourceType) + "' idlist='" + SecurityElement.Escape(SourceId) + "' resolution='" + SecurityElement.Escape(resolution) + "' action='PE_GetResolvedParents'>" +
                                "<Relationships>" +
-                               "<Item type='" + SecurityElement.Escape(RelationClass) + "' action='get'>" + classificationHtml +
+                               "<Item type='" + SecurityElement.Escape(RelationClass) + "' action='get'>" + classificationAml +
                                " <source_id>" +
                                "  <Item type='CAD' action='get'></Item>" +
                                "</source_id>" +
@@ -198,14 +198,14 @@ namespace PwbServerAddin.Base
         {
             if (resolution == "")
                 resolution = "AsSaved";
-            string classificationHtml = String.IsNullOrEmpty(RelationClassification) ? "" :
+            string classificationAml = String.IsNullOrEmpty(RelationClassification) ? "" :
                 "        <classification condition='eq'>" + SecurityElement.Escape(RelationClassification) + "</classification>";
             // repeatTimes lets the server walk several levels in one request; levels=1 gives a
             // single-level expansion.
             string strXQuery = "<AML>" +
                                "  <Item type='" + SecurityElement.Escape(SourceType) + "' action='PE_GetResolvedStructure' id='" + SecurityElement.Escape(SourceId) + "' resolution='" + SecurityElement.Escape(resolution) + "'>" +
                                "    <Relationships>" +
-                               "      <Item type='" + SecurityElement.Escape(RelationClass) + "' action='get' repeatTimes='" + levels + "' >" + classificationHtml +
+                               "      <Item type='" + SecurityElement.Escape(RelationClass) + "' action='get' repeatTimes='" + levels + "' >" + classificationAml +
                                "        <related_id>" +
                                "          <Item type='CAD' action='get'>" +
                                "          </Item>" +
@@ -237,14 +237,14 @@ namespace PwbServerAddin.Base
 
         private Item ExpandPartCadRelation(String SourceId, String SourceType, String RelationClass, bool IsLeftToRight)
         {
-            Item Item = null;
+            Item resultItem = null;
 
             if (IsLeftToRight)
             {
                 // This will call PE_GetRelatedDocuments to find related cad documents.
                 List<string> sourceIDs = new List<string>();
                 sourceIDs.Add(SourceId);
-                Item = _ArasUtilObj.GetExpandPartCadRelations(_Innovator,sourceIDs);
+                resultItem = _ArasUtilObj.GetExpandPartCadRelations(_Innovator,sourceIDs);
                 
             }
             else
@@ -254,16 +254,16 @@ namespace PwbServerAddin.Base
                         "'><source_id><Item type='Part' /></source_id></Item></Relationships></Item></AML>";
                 try
                 {
-                    Item = _Innovator.applyAML(strXQuery);
+                    resultItem = _Innovator.applyAML(strXQuery);
                     // Error code "0" is treated as "nothing found" and returns null without
                     // logging; other errors are logged below.
-                    if (Item.isError() && Item.getErrorCode() == "0")
+                    if (resultItem.isError() && resultItem.getErrorCode() == "0")
                     {
                         return null;
                     }
                     // Keeps only the relationship items, so the result is a flat list of relations
                     // rather than the source item.
-                    Item = Item.getItemsByXPath("//Item/Relationships/Item");
+                    resultItem = resultItem.getItemsByXPath("//Item/Relationships/Item");
                 }
                 catch (Exception ex)
                 {
@@ -273,12 +273,12 @@ namespace PwbServerAddin.Base
                     return null;
                 }
             }
-            if (Item.isError())
+            if (resultItem.isError())
             {
-                _Log.WriteLine("PdmTree.ExpandPartCadRelation -> result:'" + Item.getErrorString() + "'/'" + Item.getErrorDetail() + "'");
+                _Log.WriteLine("PdmTree.ExpandPartCadRelation -> result:'" + resultItem.getErrorString() + "'/'" + resultItem.getErrorDetail() + "'");
                 return null;
             }
-            return Item;
+            return resultItem;
         }
 
         public bool MultiExpand(string relationClass, string RelationClassification, bool isLeftToRight, string expectedObjectClass, string additionalExpandInfo, ref string expandResultString)
@@ -359,9 +359,9 @@ namespace PwbServerAddin.Base
         private void HandleMultiExpandResult(Item ExpandResultItem, int levels, ref List<string> NotExpandedList)
         {
             // Relative XPath: only relationships directly under this item, not deeper ones.
-            Item relationIemList = ExpandResultItem.getItemsByXPath("Relationships/Item");
+            Item relationItemList = ExpandResultItem.getItemsByXPath("Relationships/Item");
 
-            _ArasUtilObj.CheckItem(relationIemList);
+            _ArasUtilObj.CheckItem(relationItemList);
             
             PdmObject SourceObject = null;
             if (!ExistsObject(ExpandResultItem.getID()))
@@ -374,26 +374,26 @@ namespace PwbServerAddin.Base
                 SourceObject = _Objects[ExpandResultItem.getID()];
             }
 
-            // hasRelationShipItems is true when there are none, despite its name; together with
-            // levels<=0 it marks items cut off by the level limit.
+            // No relationship items together with levels<=0 marks items cut off by the level
+            // limit.
             bool isLevelZero = levels <= 0;
             bool expanded = HasChildren(ExpandResultItem.getID());
-            bool hasRelationShipItems = relationIemList.getItemCount() == 0;
+            bool hasNoRelationshipItems = relationItemList.getItemCount() == 0;
             
             if (expanded)
             {
                 return;
             }
-            else if (isLevelZero && hasRelationShipItems)
+            else if (isLevelZero && hasNoRelationshipItems)
             {
                 //we are on the last level and no relationships were returned, so the item is expanded later
                 NotExpandedList.Add(ExpandResultItem.getID());
                 return;
             }
 
-            for (int i = 0; i < relationIemList.getItemCount(); i++)
+            for (int i = 0; i < relationItemList.getItemCount(); i++)
             {
-                Item relationItem = relationIemList.getItemByIndex(i);
+                Item relationItem = relationItemList.getItemByIndex(i);
                 if (!ExistsRelation(relationItem.getID()))
                 {
                     Item TargetItem = relationItem.getItemsByXPath("related_id/Item");
@@ -549,10 +549,10 @@ namespace PwbServerAddin.Base
                 Item relationObjectItem = null;
                 if (targetSourceType == null)
                 {
-                    Item targetIIDXXX = innovatorExpandItem.getPropertyItem(targetPropertyItem);
-                    if (targetIIDXXX != null)
+                    Item targetIdItem = innovatorExpandItem.getPropertyItem(targetPropertyItem);
+                    if (targetIdItem != null)
                     {
-                        TargetItem = targetIIDXXX.apply("get");
+                        TargetItem = targetIdItem.apply("get");
                         relationObjectItem = innovatorExpandItem;
                     }
                 }

@@ -88,10 +88,10 @@ namespace PwbServerAddin.Base
             }
 
             // get property info
-            Item propInfluence = GetProperty(_InnovatorObj, TargetObj.getType(), PropName);
-            _ArasUtilObj.CheckItem(propInfluence);
+            Item propItem = GetProperty(_InnovatorObj, TargetObj.getType(), PropName);
+            _ArasUtilObj.CheckItem(propItem);
 
-            string dataType = propInfluence.getProperty("data_type");
+            string dataType = propItem.getProperty("data_type");
 
             if ("string" != dataType)
             {
@@ -99,7 +99,7 @@ namespace PwbServerAddin.Base
                 return true;
             }
 
-            string lengthStr = propInfluence.getProperty("stored_length");
+            string lengthStr = propItem.getProperty("stored_length");
             // stored_length must be a parseable integer, or Int32.Parse throws.
             int length = Int32.Parse(lengthStr);
             if (PropValue.Length > length)
