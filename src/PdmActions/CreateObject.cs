@@ -41,24 +41,24 @@ namespace PwbServerAddin.PdmActions
             }
 
             PdmNodeUtil pdmNodeUtil = new PdmNodeUtil();
-            // Get the PDM cID and PDM Rev associated with the mainClass type (Document, PartVersion, ProductVersion)
-            string cID = "";
-            string cRev = "";
-            pdmNodeUtil.GetPdmClassInformation(mainClass, ref cID, ref cRev);
+            // Get the PDM main and sub class of the mainClass type
+            string pdmMainClass = "";
+            string pdmSubClass = "";
+            pdmNodeUtil.GetPdmClassInformation(mainClass, ref pdmMainClass, ref pdmSubClass);
 
             IDictionary<String, String> actualAttributeValues = null;
-            // Dialog attributes are pre-processed only for the session's BOM object type; the link
-            // error flag it reports is not used here.
-            if (cID == _PdmSessionInfoObj.GetArasBomObjectType())
+            // Dialog attributes are pre-processed only for the session's BOM object type; the flag
+            // telling whether the custom method was called is not used here.
+            if (pdmMainClass == _PdmSessionInfoObj.GetArasBomObjectType())
             {
-                bool hasCatiaLivingLinkError = false;
+                bool calledCustomMethod = false;
                 pdmNodeUtil.PreProcessDialogAttributes(
                     GetSessionInfo(),
                     _Innovator,
                     mainClass,
                     values,
                     null,
-                    out actualAttributeValues, out hasCatiaLivingLinkError);
+                    out actualAttributeValues, out calledCustomMethod);
             }
             // An empty or absent pre-processing result falls back to the raw dialog values, so the
             // item is always created with some attribute set.

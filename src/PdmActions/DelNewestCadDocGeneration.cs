@@ -22,33 +22,33 @@ namespace PwbServerAddin.PdmActions
         public override XmlDocument PerformAction()
         {
             _Log.WriteLine("DelNewestCadDocGeneration.PerformAction");
-            XmlNodeList ArbObjList = _RequestFunctionElement.SelectNodes("o");
-            foreach (XmlNode ArbObjNode in ArbObjList)
+            XmlNodeList ObjectNodeList = _RequestFunctionElement.SelectNodes("o");
+            foreach (XmlNode ObjectNode in ObjectNodeList)
             {
-                string Obid = _XmlUtilObj.GetNodeValueByXPath(ArbObjNode, "a[@name=\"OBID\"]");
+                string Obid = _XmlUtilObj.GetNodeValueByXPath(ObjectNode, "a[@name=\"OBID\"]");
                 _Log.WriteLine("DelNewestCadDocGeneration.PerformAction : OBID = [" + Obid + "]");
-                string ArbClass = _XmlUtilObj.GetNodeValueByXPath(ArbObjNode, "a[@name=\"Class\"]");
+                string PdmClass = _XmlUtilObj.GetNodeValueByXPath(ObjectNode, "a[@name=\"Class\"]");
                 // The class from the request is mapped to its main class before the item lookup,
                 // so the lookup uses the main class name.
-                ArbClass = _PdmNodeUtilObj.GetPdmMainClass(ArbClass);
-                _Log.WriteLine("DelNewestCadDocGeneration.PerformAction : pdmClass = [" + ArbClass + "]");
+                PdmClass = _PdmNodeUtilObj.GetPdmMainClass(PdmClass);
+                _Log.WriteLine("DelNewestCadDocGeneration.PerformAction : pdmClass = [" + PdmClass + "]");
                 try
                 {
-                    Item ArbItem = _Innovator.getItemById(ArbClass, Obid);
-                    _ArasUtilObj.CheckItem(ArbItem, "Object of type " + ArbClass + " does not exist.");
-                    PdmObject SpecObj = new PdmObject(_Innovator, _PdmSessionInfoObj, ref ArbItem, ref _ResponseXmlDoc, ref _Log);
-                    Item PurgeResult = SpecObj.Purge();
+                    Item ObjectItem = _Innovator.getItemById(PdmClass, Obid);
+                    _ArasUtilObj.CheckItem(ObjectItem, "Object of type " + PdmClass + " does not exist.");
+                    PdmObject PdmObj = new PdmObject(_Innovator, _PdmSessionInfoObj, ref ObjectItem, ref _ResponseXmlDoc, ref _Log);
+                    Item PurgeResult = PdmObj.Purge();
                     // Throws on a failed purge, so no delete tags and no return marker are written
                     // for that object.
                     _ArasUtilObj.CheckItem(PurgeResult);
-                    string CustomMethodInfoStr = SpecObj.CustomMethodInfo;
+                    string CustomMethodInfoStr = PdmObj.CustomMethodInfo;
                     if (!string.IsNullOrEmpty(CustomMethodInfoStr))
                     {
                         AddMessageToUser(CustomMethodInfoStr);
                     }
-                    List<string> ChangedObjIds = SpecObj.ListOfChangedObjIds;
-                    List<string> ChangedRelIds = SpecObj.ListOfChangedRelIds;
-                    List<string> ChangedObjNames = SpecObj.ListOfChangedObjNames;
+                    List<string> ChangedObjIds = PdmObj.ListOfChangedObjIds;
+                    List<string> ChangedRelIds = PdmObj.ListOfChangedRelIds;
+                    List<string> ChangedObjNames = PdmObj.ListOfChangedObjNames;
                     foreach (string ObjId in ChangedObjIds)
                     {
                         AddCustomTagToResponseXml("objectToDelete", ObjId);
@@ -63,10 +63,10 @@ namespace PwbServerAddin.PdmActions
                     }
                     // One DELETED_NEWEST_VERSION_OF_FILE return element is appended for each
                     // object that was purged successfully.
-                    XmlElement TasklistContentXml = _ResponseXmlDoc.CreateElement("return");
-                    _ResponseFunctionXmlElement.AppendChild(TasklistContentXml);
-                    XmlText TasklistTextNode = _ResponseXmlDoc.CreateTextNode("DELETED_NEWEST_VERSION_OF_FILE");
-                    TasklistContentXml.AppendChild(TasklistTextNode);
+                    XmlElement ReturnXmlElement = _ResponseXmlDoc.CreateElement("return");
+                    _ResponseFunctionXmlElement.AppendChild(ReturnXmlElement);
+                    XmlText ReturnTextNode = _ResponseXmlDoc.CreateTextNode("DELETED_NEWEST_VERSION_OF_FILE");
+                    ReturnXmlElement.AppendChild(ReturnTextNode);
                 }
                 catch (PwbException PwbEx)
                 {

@@ -143,9 +143,9 @@ namespace PwbServerAddin.PdmActions
             // On failure nothing is added to the response or to the updated list, so the client
             // keeps the relation.
             if (ItemObj.isError()) {
-                string s = this.GetUserErrorString(ItemObj);
+                string UserErrorString = this.GetUserErrorString(ItemObj);
                 string LatestRelationDisplayName = _ArasUtilObj.GetDisplayName(LatestRelation.InternalItem, _PdmSessionInfoObj.GetCatiaFileType());
-                this.AddMessageToUser("The object \"" + LatestRelationDisplayName + "\" could not be deleted. (" + s + ")", MessageType.Warning);
+                this.AddMessageToUser("The object \"" + LatestRelationDisplayName + "\" could not be deleted. (" + UserErrorString + ")", MessageType.Warning);
                 return;
             }
 
@@ -169,10 +169,10 @@ namespace PwbServerAddin.PdmActions
                 String LeftObjIdV2 = ItemObj.getID();
                 if (LeftObjIdV2 != LeftObjIdV1) {
                     // Version change, new generation
-                    PdmObject OldObjSupp = new PdmObject(_Innovator, _PdmSessionInfoObj, ref ItemObj, ref _ResponseXmlDoc, ref _Log);
-                    OldObjSupp.PwbSupersedes = LeftObjIdV1;
+                    PdmObject NewLeftObject = new PdmObject(_Innovator, _PdmSessionInfoObj, ref ItemObj, ref _ResponseXmlDoc, ref _Log);
+                    NewLeftObject.PwbSupersedes = LeftObjIdV1;
                     DeletedRelationInfo DeletedRelationInfoObj = new DeletedRelationInfo(LatestRelation, RelInputData.LeftObject,
-                                                                                         ItemObj, OldObjSupp);
+                                                                                         ItemObj, NewLeftObject);
                     UpdatedLeftObjectsListObj.AddDeletedRelationInfo(LeftObjIdOld, Id, DeletedRelationInfoObj);
                     _Log.WriteLine("Delete.DeleteItems -> deleted relation '" + Id +
                                    "', left object '" + LeftObjIdOld + "' has the same revision, can be superseded.");
@@ -217,9 +217,9 @@ namespace PwbServerAddin.PdmActions
             Item ItemObj = this.DeleteItem(PdmObj, out DeletedObjIds, out DeletedRelIds, out DeletedObjNames);
 
             if (ItemObj.isError()) {
-                string s = this.GetUserErrorString(ItemObj);
+                string UserErrorString = this.GetUserErrorString(ItemObj);
                 this.AddMessageToUser("The object \"" + PdmObj.GetIdentifyingName(true) +
-                                      "\" could not be deleted. (" + s + ")", MessageType.Warning);
+                                      "\" could not be deleted. (" + UserErrorString + ")", MessageType.Warning);
                 return;
             }
 

@@ -324,15 +324,12 @@ namespace PwbServerAddin.PdmActions
                                                                    "name", _PdmSessionInfoObj.GetSessionInfoDictionary()["classAttribute"]);
             _Log.WriteLine("CustomExpansion.PerformExpansion -> SourceObjectId:'" + ObjectId + "', SourceObjectType:'" + ObjectType + "'");
             string ObjectMainClass = myPdmNodeUtilObj.GetPdmMainClass(ObjectType);
-            string RelationMainClass = _PdmSessionInfoObj.GetPartToCadDocRelation();
-            string DesiredTargetClass = _PdmSessionInfoObj.GetCatiaFileType();
-
             ArasUtil helperArasUtilLocal = new ArasUtil();
             Item MasterItem = _Innovator.getItemById(ObjectMainClass, ObjectId);
             helperArasUtilLocal.CheckItem(MasterItem, "Object of type " + ObjectMainClass + " does not exist.");
 
-            // Only the part-to-CAD relation type and CATIA file type from the session are used
-            // here. The request's own relation data is not read.
+            // The request's own relation data is not read; the relation followed is always the
+            // part-to-CAD relation.
             PdmObject StartObject = new PdmObject(_Innovator, _PdmSessionInfoObj, ref MasterItem, ref _ResponseXmlDoc, ref _Log);
 
             // use the part cad relation to the latest generation of the cad document

@@ -33,12 +33,7 @@ namespace PwbServerAddin.PdmActions
                 throw new System.ApplicationException("GetFilteredModelsForParts.PerformAction -> CustomExpandXmlElement == null !");
             }
 
-            PdmNodeUtil _PdmNodeUtilObj = new PdmNodeUtil();
-
             XmlUtil XmlUtilObj = new XmlUtil();
-
-            string CatiaAttributesArray = _PdmSessionInfoObj.GetPartToCadDocRelation();
-            string CatiaFileType = _PdmSessionInfoObj.GetCatiaFileType();
 
             //Create part id list
             List<String> partIdList = new List<String>();

@@ -96,10 +96,10 @@ namespace PwbServerAddin.PdmActions
                 }
                 catch (PwbException ex)
                 {
-                    Item Item = ex.ErrorItem;
-                    if (Item != null)
+                    Item ErrorItem = ex.ErrorItem;
+                    if (ErrorItem != null)
                     {
-                        AddErrorMessageToUser(Item);
+                        AddErrorMessageToUser(ErrorItem);
                     }
                     else
                     {
@@ -143,10 +143,10 @@ namespace PwbServerAddin.PdmActions
                 }
                 catch (PwbException ex)
                 {
-                    Item Item = ex.ErrorItem;
-                    if (Item != null)
+                    Item ErrorItem = ex.ErrorItem;
+                    if (ErrorItem != null)
                     {
-                        AddErrorMessageToUser(Item);
+                        AddErrorMessageToUser(ErrorItem);
                     }
                     else
                     {

@@ -203,13 +203,13 @@ namespace PwbServerAddin.PdmActions
          protected string[] ParseMultiQuantityString(string MQString)
         {
             _ArasUtilObj.CheckForNull(MQString, "Parameter MQString is null.");
-            string[] StringArray1 = MQString.Split(new string[] { "} {" }, System.StringSplitOptions.None);
-            string[] StringArray2 = new string[StringArray1.Length];
-            for (int Index = 0; Index < StringArray1.Length; Index++)
+            string[] Pieces = MQString.Split(new string[] { "} {" }, System.StringSplitOptions.None);
+            string[] TrimmedPieces = new string[Pieces.Length];
+            for (int Index = 0; Index < Pieces.Length; Index++)
             {
-                StringArray2[Index] = this.TrimString(StringArray1[Index]);
+                TrimmedPieces[Index] = this.TrimString(Pieces[Index]);
             }
-            return StringArray2;
+            return TrimmedPieces;
         }
         
         protected string TrimString(string StringToTrim)
@@ -277,8 +277,8 @@ namespace PwbServerAddin.PdmActions
             if (IsRevised)
             {
                 CurrentPdmObj.PwbSupersedes = null;
-                string Filename = _ArasUtilObj.GetDisplayName(CurrentPdmObj.InternalItem, GetSessionInfo().GetCatiaFileType());
-                AddMessageToUser("A new revision of the item \"" + Filename + "\" was created. Please re-expand/re-load the current structure.");
+                string DisplayName = _ArasUtilObj.GetDisplayName(CurrentPdmObj.InternalItem, GetSessionInfo().GetCatiaFileType());
+                AddMessageToUser("A new revision of the item \"" + DisplayName + "\" was created. Please re-expand/re-load the current structure.");
             }
             else
             {
@@ -306,8 +306,7 @@ namespace PwbServerAddin.PdmActions
         /// </summary>
         protected void DeleteInstanceRelation(Item RelationItem,  bool RemoveFromClient)
         {
-            bool GetRelatedChildObjectInInheritanceMode = true;
-            PdmRelation CurrentPdmRelationObj = new PdmRelation(_Innovator, _PdmSessionInfoObj, RelationItem, GetRelatedChildObjectInInheritanceMode, ref _ResponseXmlDoc, ref _Log);
+            PdmRelation CurrentPdmRelationObj = new PdmRelation(_Innovator, _PdmSessionInfoObj, RelationItem, true, ref _ResponseXmlDoc, ref _Log);
             PdmRelation LatestPdmRelation = CurrentPdmRelationObj.GetLatestRelation();
             _ArasUtilObj.CheckForNull(LatestPdmRelation);
             PdmObject LatestSourcePdmObj = LatestPdmRelation.GetSourcePdmObject();
@@ -315,18 +314,16 @@ namespace PwbServerAddin.PdmActions
             {
                 if (LatestSourcePdmObj.IsVersioningEnabled())
                 {
-                    PdmObject _UpdatedSourcePdmObj = LatestSourcePdmObj;
-                    _UpdatedSourcePdmObj.Unlock();
-                    _UpdatedSourcePdmObj.Lock();
+                    LatestSourcePdmObj.Unlock();
+                    LatestSourcePdmObj.Lock();
                 }
             }
-            PdmNodeUtil Pdmtil = new PdmNodeUtil();
-            Item DeleteInstanceResult = Pdmtil.DeleteItem(_Innovator, LatestPdmRelation);
+            Item DeleteInstanceResult = _PdmNodeUtilObj.DeleteItem(_Innovator, LatestPdmRelation);
             if (DeleteInstanceResult.isError())
             {
                 string UserErrorString = GetUserErrorString(DeleteInstanceResult);
-                string _SourceObjectFile = _ArasUtilObj.GetDisplayName(LatestPdmRelation.InternalItem, _PdmSessionInfoObj.GetCatiaFileType());
-                AddMessageToUser("The object \"" + _SourceObjectFile + "\" could not be deleted. (" + UserErrorString + ")", MessageType.Warning);
+                string RelationDisplayName = _ArasUtilObj.GetDisplayName(LatestPdmRelation.InternalItem, _PdmSessionInfoObj.GetCatiaFileType());
+                AddMessageToUser("The object \"" + RelationDisplayName + "\" could not be deleted. (" + UserErrorString + ")", MessageType.Warning);
             }
             else
             {

@@ -246,8 +246,6 @@ namespace PwbServerAddin.PdmActions
 				Item ExistingItem = this._Innovator.getItemById(objType,this._PdmKey);
 				ArasUtilObj.CheckItem(ExistingItem,"Object of type "+objType+" does not exist.");
 			
-				XmlDocument ResponseFunctionXmlDoc 
-					= this._ResponseFunctionXmlElement.OwnerDocument;
 				this._ExistingPdmObject = new PdmObject(this._Innovator, this.GetSessionInfo(), ref ExistingItem, ref this._ResponseXmlDocument, ref this._Log);
 				
 				// The loaded object is only used as it is, so it must not produce a new version on
@@ -430,14 +428,14 @@ namespace PwbServerAddin.PdmActions
 				}
 			} //end if (MergedDialogAttributes != null)
 					
-			ArasUtil PwbUtilObj2 = new ArasUtil();
+			ArasUtil ArasUtilObj = new ArasUtil();
 			Aras.IOM.Item NewItem = null;
 			
 			// The item is created with the fully merged attributes. CheckItem then stops
 			// processing if creation failed, before anything is cached or reported.
-			NewItem = PwbUtilObj2.CreateItem(this._Innovator,this._PdmSessionInfoObj.GetTypeInfo(),this._PdmSessionInfoObj.GetCatiaFileType(),this._PdmSessionInfoObj.GetCatiaDocAuthoringTool(),objType,MergedDialogAttributes);
+			NewItem = ArasUtilObj.CreateItem(this._Innovator,this._PdmSessionInfoObj.GetTypeInfo(),this._PdmSessionInfoObj.GetCatiaFileType(),this._PdmSessionInfoObj.GetCatiaDocAuthoringTool(),objType,MergedDialogAttributes);
 					
-			PwbUtilObj2.CheckItem(NewItem);
+			ArasUtilObj.CheckItem(NewItem);
 			XmlDocument ResponseFunctionXmlDoc 
 				= this._ResponseFunctionXmlElement.OwnerDocument;
 			
@@ -529,8 +527,7 @@ namespace PwbServerAddin.PdmActions
 			PwbUtilObj.GetPdmClassInformation (this._PdmClass,ref objType, ref className);
 			
 			//tolerant retrieval
-			string toleTalObjType = objType;
-			Item toleItem = this._Innovator.newItem(toleTalObjType,"get");
+			Item toleItem = this._Innovator.newItem(objType,"get");
 			toleItem.setProperty(bomPartNumberAttrName,PartNumber);
 			// The part number is the only criterion. CheckItem fails when nothing matches, so the
 			// standard part must already exist.

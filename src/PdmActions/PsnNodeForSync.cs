@@ -150,16 +150,16 @@ namespace PwbServerAddin.PdmActions
             UserDefAttrValues = UserDefAttrValues.TrimStart(new char[] { '{' });
             UserDefAttrValues = UserDefAttrValues.TrimEnd(new char[] { '}' });
             UserDefAttrValues = UserDefAttrValues.Replace("}{", "\0");
-            string[] DispNamesSplit = UserDefAttrNames.Split(new char[] { '\0' });
+            string[] NamesSplit = UserDefAttrNames.Split(new char[] { '\0' });
             string[] ValuesSplit = UserDefAttrValues.Split(new char[] { '\0' });
-            if (DispNamesSplit.Length != ValuesSplit.Length)
+            if (NamesSplit.Length != ValuesSplit.Length)
             {
-                _Log.WriteLine("PsnNodeForSync.GetUserDefinedAttributesFromXml -> array lengths not equal:'" + DispNamesSplit.Length + "'/'" + ValuesSplit.Length + "' !");
+                _Log.WriteLine("PsnNodeForSync.GetUserDefinedAttributesFromXml -> array lengths not equal:'" + NamesSplit.Length + "'/'" + ValuesSplit.Length + "' !");
                 return;
             }
-            for (int Loop = 0; Loop < DispNamesSplit.Length; Loop++)
+            for (int Loop = 0; Loop < NamesSplit.Length; Loop++)
             {
-                string Name = DispNamesSplit[Loop];
+                string Name = NamesSplit[Loop];
                 string Value = ValuesSplit[Loop];
                 if (_UserDefCatiaAttrs.ContainsKey(Name))
                 {

@@ -433,8 +433,6 @@ namespace PwbServerAddin.PdmActions
         /// <param name="CreateNewVersion">States if new versions are to be created if they can be created.</param>
         public void Process(bool CreateNewVersion)
         {
-            PdmNodeUtil PdmUtilObj = new PdmNodeUtil();
-
             // In the non-BOM case only the main file is created or versioned, and the method
             // returns early. A missing file node or PSN node makes this a no-op.
             if(!IsBOM()) //When it is not a BOM, there is only the main file that matters:

@@ -208,7 +208,6 @@ namespace PwbServerAddin.PdmActions
 
         private List<ChildStrucPsnNodeForSync> ProcessChildCadDocuments(MainStrucPsnNodeForSync MainPsnNodeObj, string AuxNodeListXmlTagName, string SingleAuxNodeXmlTagName)
         {
-            PdmTreeUtil pdmTreeUtilObj = new PdmTreeUtil();
             XmlElement auxPsnNodesForSyncElement = this._XmlUtilObj.GetFirstChildXmlElement(this._RequestFunctionElement, AuxNodeListXmlTagName);
             //Elements of type auxPsnNodeForSync
             List<XmlElement> auxPsnNodesForSyncElements = this._XmlUtilObj.GetChildXmlElements(auxPsnNodesForSyncElement, SingleAuxNodeXmlTagName);
@@ -414,17 +413,17 @@ namespace PwbServerAddin.PdmActions
                 childStrucRelClass = this._PdmNodeUtilObj.GetPdmMainClass(pdmRelClass);
             }
 
-            string oldInstanceNumber = "";
+            string oldVersionId = "";
 
             // The old link is removed only when a replacement was asked for and the child really
-            // has a new version. In all other cases oldInstanceNumber stays empty.
+            // has a new version. In all other cases oldVersionId stays empty.
             if (RemoveOldRelation && ChildNode.NewVersionHasBeenCreated)
             {
-                oldInstanceNumber = ChildNode.OldVersionId;
+                oldVersionId = ChildNode.OldVersionId;
 
                 // The old link is looked up by main document key, old version id, class and
                 // instance name.
-                Item oldCadStrucRelItem = this._ArasUtilObj.GetRelations(this._Innovator, MainPsnNodeObj.FilePdmNode.PdmKey, oldInstanceNumber, childStrucRelClass
+                Item oldCadStrucRelItem = this._ArasUtilObj.GetRelations(this._Innovator, MainPsnNodeObj.FilePdmNode.PdmKey, oldVersionId, childStrucRelClass
                                                                          , this.GetSessionInfo().GetCatiaDocStructInstanceNameAttr(), instanceInfoNode.CatiaInstanceName);
 
                 // Checked before getID so a failed lookup is not used further.
@@ -458,9 +457,9 @@ namespace PwbServerAddin.PdmActions
 
                 // Supersedes is set only for replacements, linking the new relation to the old
                 // version id.
-                if (oldInstanceNumber != "")
+                if (oldVersionId != "")
                 {
-                    childStrucRelationObj.PwbSupersedes = oldInstanceNumber;
+                    childStrucRelationObj.PwbSupersedes = oldVersionId;
                 }
             }
             else
@@ -535,7 +534,7 @@ namespace PwbServerAddin.PdmActions
                                                      , ref this._ResponseXmlDoc
                                                      , ref this._Log);
 
-                    bool searchRelationsWithAllProperties = false;
+                    bool leftToRight = false;
 
                     ICollection<PdmRelation> relationsToChildNodes = pdmTreeUtilObj.ExpandSingleLevel(this._Innovator
                                                                                                         , this.GetSessionInfo()
@@ -543,7 +542,7 @@ namespace PwbServerAddin.PdmActions
                                                                                                         , this._Log
                                                                                                         , pdmObj
                                                                                                         , relationToCatiaFileClass
-                                                                                                        , searchRelationsWithAllProperties);
+                                                                                                        , leftToRight);
 
                     if (relationsToChildNodes != null)
                     {
@@ -595,7 +594,7 @@ namespace PwbServerAddin.PdmActions
                     bool existingAndNotAttachedToMainPart = childFilePdmNode.PdmStatus == PdmStatus.EXISTING
                                                             && childFilePdmNode.PdmInfo == "NOT_RELATED_TO_PART";
 
-                    bool problemWithSavingWithTargetFileNameFromCatia = false;
+                    bool relationNotCreated = false;
 
                     // Only new documents and existing ones not yet related to the part get a part
                     // link. Already attached ones are kept as they are.
@@ -609,13 +608,13 @@ namespace PwbServerAddin.PdmActions
                         }
                         else
                         {
-                            problemWithSavingWithTargetFileNameFromCatia = true;                            
+                            relationNotCreated = true;                            
                         }
                     }
 
                     // A document whose link could not be created is deleted again and left out of
                     // the result, so no unattached document remains from this transaction.
-                    if (!problemWithSavingWithTargetFileNameFromCatia)
+                    if (!relationNotCreated)
                     {
                         processedChildNodes.Add(childNode);
                     }

@@ -56,24 +56,24 @@ namespace PwbServerAddin.PdmActions
 			   // new generation.
 			   P.PdmObject oldParentPartPdmObj = ParentPartPdmObj;
 
-           P.PdmObject childObj;
+           P.PdmObject newGenerationObj;
 
 			   // A new generation is only made when versioning is enabled; otherwise the request
 			   // to create a new version is ignored.
 			   if (	 ParentPartPdmObj.CreateNewVersion 
 				 && _PdmSessionInfoObj.IsVersioningEnabled() )
 			   {
-					childObj = ParentPartPdmObj.CreateNewGeneration(/*copyPreviewDoc*/true);
-					childObj.Lock();
+					newGenerationObj = ParentPartPdmObj.CreateNewGeneration(/*SetFlags*/true);
+					newGenerationObj.Lock();
 					// The expand targets must come from the new generation, because relation ids
 					// change when relations are copied into it.
-					ExpandTargets = GetBomExpandTargets(childObj);
+					ExpandTargets = GetBomExpandTargets(newGenerationObj);
 					
 					// When a new revision was created, ParentPartPdmObj stays as it is and only
 					// the expand targets come from the new generation.
 					if (ParentPartPdmObj.IsNewRevisionCreated() == false)
 					{
-						ParentPartPdmObj = childObj;
+						ParentPartPdmObj = newGenerationObj;
 					}					
 			   }
 			   else
@@ -192,7 +192,7 @@ namespace PwbServerAddin.PdmActions
                 A.Versioning.False);
 					
 					P.PdmObject CurrentChildPartPdmObj = new P.PdmObject(_Innovator, GetSessionInfo(), ref CurrentChildPartItem, ref _ResponseXmlDoc, ref _Log);
-					P.PdmRelation bomRelToAdd = new P.PdmRelation(_Innovator, GetSessionInfo(), ParentPartPdmObj, BomPartToPartItem, CurrentChildPartPdmObj, /*initByQuery*/true, ref _ResponseXmlDoc, ref _Log);
+					P.PdmRelation bomRelToAdd = new P.PdmRelation(_Innovator, GetSessionInfo(), ParentPartPdmObj, BomPartToPartItem, CurrentChildPartPdmObj, /*IsLeftToRightExpand*/true, ref _ResponseXmlDoc, ref _Log);
 					
 					_UserMessages.Add(new UserMessage("Created '" + bomRelToAdd.GetPdmMainClass() + "' relation between '" + bomRelToAdd.GetSourcePdmObject().GetIdentifyingName() +
 													"' and '" + bomRelToAdd.GetTargetPdmObject().GetIdentifyingName() + "'.", P.MessageType.Information));
@@ -243,7 +243,7 @@ namespace PwbServerAddin.PdmActions
                     continue;
                 } 
                 
-                P.PdmRelation BomPartToPartObj = new P.PdmRelation(_Innovator, GetSessionInfo(), BomPartToPartItem, /*initByQuery*/true, ref _ResponseXmlDoc, ref _Log);
+                P.PdmRelation BomPartToPartObj = new P.PdmRelation(_Innovator, GetSessionInfo(), BomPartToPartItem, /*IsLeftToRightExpand*/true, ref _ResponseXmlDoc, ref _Log);
                 
                 if (UseRelationIds == false)
                 {
@@ -291,12 +291,12 @@ namespace PwbServerAddin.PdmActions
 			P.PdmTree pdmTree = new P.PdmTree(_Innovator, GetSessionInfo(), ParentPartPdmObj, ref _ResponseXmlDoc, ref _Log);
 			pdmTree.AddResultMessages = false;
          
-         string expandedIds = "";
+         string expandResult = "";
          string relType = GetSessionInfo().GetArasBomRelationType();
-         bool showVoids = true;
+         bool leftToRight = true;
          string objType = GetSessionInfo().GetArasBomObjectType();
 
-         pdmTree.Expand(relType, showVoids, objType, ref expandedIds);
+         pdmTree.Expand(relType, leftToRight, objType, ref expandResult);
 
 			return pdmTree.GetExpandTargets();         
 		}
@@ -443,7 +443,7 @@ namespace PwbServerAddin.PdmActions
             
             // Look for the element with the connection id and remove all other configurations
             Item BomInstanceRelationshipsItems = itemWithAffectedRelation.getItemsByXPath("//Item/Relationships/Item");
-            bool BomPartToPartHasBOMInstance = false;
+            bool BomPartToPartHasNoBOMInstance = false;
             
             int count = BomInstanceRelationshipsItems.getItemCount();
             _Log.WriteLine("Count:'" + count + "'");
@@ -472,7 +472,7 @@ namespace PwbServerAddin.PdmActions
                         int newQuantity = int.Parse(BomPartToPartObj.GetPdmAttrVal(GetSessionInfo().GetArasBomQuantityAttr()));	
                         // True means the quantity dropped to zero, and only the result of the last
                         // deleted instance counts.
-                        BomPartToPartHasBOMInstance = newQuantity == 0;
+                        BomPartToPartHasNoBOMInstance = newQuantity == 0;
                         BomPartToPartObj.BasicLock();
 						      _UserMessages.Add(new UserMessage("Deleted instance '" + CurrentBomInstanceName + "' of BOM part-to-part relation, updated quantity to '" + newQuantity + "'", P.MessageType.Information));
 
@@ -486,7 +486,7 @@ namespace PwbServerAddin.PdmActions
 
             // With no instances left, the part-to-part relation is deleted, and the client is told
             // to remove it as well.
-            if (BomPartToPartHasBOMInstance)
+            if (BomPartToPartHasNoBOMInstance)
             {
                 // The last configuration was deleted so the part-to-part/CAD-to-CAD relation is deleted, too
                 Item relationshipItem = BomPartToPartObj.Delete();

@@ -142,26 +142,26 @@ namespace PwbServerAddin.PdmActions
             string iTrafo = ExistingPdmRel.GetPdmAttrVal(iTrafoAttr);
             string iDesc = ExistingPdmRel.GetPdmAttrVal(iDescAttr);
 
-            string deletedInstanceId = "";
+            string oldChildId = "";
 
             if (DeleteOldRelation)
             {
-                deletedInstanceId = RelatedChildPdmObj.InternalItem.getID();            
+                oldChildId = RelatedChildPdmObj.InternalItem.getID();            
             }
 
-            _Log.WriteLine("UpdateSubCmpRels.PerformAction -> copying '" + iName + "' / '" + iTrafo + "' / '" + iDesc + "' / '" + deletedInstanceId + "'");
+            _Log.WriteLine("UpdateSubCmpRels.PerformAction -> copying '" + iName + "' / '" + iTrafo + "' / '" + iDesc + "' / '" + oldChildId + "'");
 
-            IDictionary<string, string> dlcProps = new Dictionary<string, string>();
+            IDictionary<string, string> relationAttributes = new Dictionary<string, string>();
 
-            dlcProps.Add(iNameAttr, iName);
-            dlcProps.Add(iTrafoAttr, iTrafo);
-            dlcProps.Add(iDescAttr, iDesc);
+            relationAttributes.Add(iNameAttr, iName);
+            relationAttributes.Add(iTrafoAttr, iTrafo);
+            relationAttributes.Add(iDescAttr, iDesc);
 
             string iClassification = ExistingPdmRel.InternalItem.getProperty("classification");
 
             // An empty classification is left out rather than written as an empty value.
             if (string.IsNullOrEmpty(iClassification) == false)  //#072
-            { dlcProps.Add("classification", iClassification); }
+            { relationAttributes.Add("classification", iClassification); }
 
             string mainClass = GetSessionInfo().GetCatiaDocStructMainClass();
             
@@ -170,7 +170,7 @@ namespace PwbServerAddin.PdmActions
             Item newDocRelItem = ParentObject.CreateRelation(
                 NewestChildPdmObj.InternalItem,
                 mainClass,
-                dlcProps,
+                relationAttributes,
                    A.Versioning.False);
 
             if (DeleteOldRelation)
@@ -189,7 +189,7 @@ namespace PwbServerAddin.PdmActions
                     NewestChildPdmObj.GetIdentifyingName() + " (" + NewestChildPdmObj.GetVersion() + ")", P.MessageType.Information);
             }
             
-            NewPdmRel = new P.PdmRelation(_Innovator, GetSessionInfo(), newDocRelItem, /*init*/ true, ref _ResponseXmlDoc, ref _Log);
+            NewPdmRel = new P.PdmRelation(_Innovator, GetSessionInfo(), newDocRelItem, /*IsLeftToRightExpand*/ true, ref _ResponseXmlDoc, ref _Log);
 
             // The new relation is locked so the client can go on editing it.
             NewPdmRel.BasicLock();

@@ -30,7 +30,6 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
             _Log.WriteLine("UpdatePdmFileData.PerformAction");
 
             List<XmlElement> xmlObjects = _XmlUtilObj.GetChildXmlElements(_RequestFunctionElement, "o");
-            _Innovator.newItem();
 
             IDictionary<string, ObjToBeUpdated> partObjsToBeUpdated = new Dictionary<string, ObjToBeUpdated>();
             IDictionary<string, ObjToBeUpdated> fileObjsToBeUpdated = new Dictionary<string, ObjToBeUpdated>();
@@ -157,9 +156,9 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
 
             foreach (string xmlObid in objsToBeRefreshed.Keys)
             {
-                ObjToBeRefreshed tempTuple = objsToBeRefreshed[xmlObid];
-                string classFromCatia = tempTuple.ClassFromCatia;
-                Item itemToBeRefreshed = tempTuple.ItemToBeRefreshed;
+                ObjToBeRefreshed objToBeRefreshed = objsToBeRefreshed[xmlObid];
+                string classFromCatia = objToBeRefreshed.ClassFromCatia;
+                Item itemToBeRefreshed = objToBeRefreshed.ItemToBeRefreshed;
                 string oldItemId = itemToBeRefreshed.getID();
                 bool returnNewestGenerationOfItem = ReturnNewestGenerationOfItem(classFromCatia);
 
@@ -182,7 +181,7 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                 }
 
                 PdmObject resultPdmObject = new PdmObject(_Innovator, GetSessionInfo(), ref refreshedItem, ref _ResponseXmlDoc, ref _Log);
-                resultPdmObject.CreateNewVersion = tempTuple.CreateNewVersion;
+                resultPdmObject.CreateNewVersion = objToBeRefreshed.CreateNewVersion;
 
                 // A different id means a newer generation or revision was found for the item.
                 if (refreshedItem.getID() != oldItemId)
@@ -372,9 +371,9 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                         if (tempPartToPartRelItem.getLockStatus() == 0)
                         {
                             _Log.WriteLine("UpdatePdmFileData.PerformAction -> relation is not locked, locking it");
-                            Item tempItem = tempPartToPartRelItem.lockItem();
+                            Item lockResult = tempPartToPartRelItem.lockItem();
 
-                            if (tempItem == null || tempItem.isError())
+                            if (lockResult == null || lockResult.isError())
                             {
                                 _Log.WriteLine("UpdatePdmFileData.PerformAction -> error at locking relation");
                             }
@@ -467,15 +466,15 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
 
                     string objTrafoAttr = GetSessionInfo().GetCatiaDocStructTrafoAttr();
 
-                    IDictionary<string, string> tempList;
-                    tempList = new Dictionary<string, string>();
-                    tempList.Add(objTrafoAttr, trafoMatrix);
+                    IDictionary<string, string> trafoAttributes;
+                    trafoAttributes = new Dictionary<string, string>();
+                    trafoAttributes.Add(objTrafoAttr, trafoMatrix);
 
                     PdmRelation tempPartToPartRel = new PdmRelation(_Innovator, _PdmSessionInfoObj, PdmObj, true, ref _ResponseXmlDoc, ref _Log);
                     Item arasRelation;
-                    List<string> resultMessages;
+                    List<string> changedAttributes;
 
-                    PdmNode pdmRelation = tempPartToPartRel.UpdateAttributes(tempList, out arasRelation, out resultMessages);
+                    PdmNode pdmRelation = tempPartToPartRel.UpdateAttributes(trafoAttributes, out arasRelation, out changedAttributes);
 
                     // A failed relation update becomes a user message, and that relation is left
                     // out of the response.
@@ -621,17 +620,17 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                                             ref IDictionary<string, ObjToBeRefreshed> ObjsToBeRefreshed,
                                             ref XmlDocument ResponseXmlDoc)
         {
-            foreach (string nclJobFileName in ObjsToBeUpdated.Keys)
+            foreach (string objId in ObjsToBeUpdated.Keys)
             {
-                if (ObjsToBeRefreshed.ContainsKey(nclJobFileName))
+                if (ObjsToBeRefreshed.ContainsKey(objId))
                 {
-                    ObjsToBeRefreshed.Remove(nclJobFileName);
+                    ObjsToBeRefreshed.Remove(objId);
                 }
 
-                ObjToBeUpdated tempTuple = ObjsToBeUpdated[nclJobFileName];
+                ObjToBeUpdated objToBeUpdated = ObjsToBeUpdated[objId];
 
-                Item updateItem = tempTuple.ItemToBeUpdated;
-                IDictionary<string, string> attributes = tempTuple.Attributes;
+                Item updateItem = objToBeUpdated.ItemToBeUpdated;
+                IDictionary<string, string> attributes = objToBeUpdated.Attributes;
 
                 PdmObject obj = new PdmObject(_Innovator, GetSessionInfo(), ref updateItem, ref ResponseXmlDoc, ref _Log);
 
@@ -641,7 +640,7 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                 // A new generation is made only when the client asked for one and this is not the
                 // UpdateAfterFileUpload call. Every other path updates the current generation in
                 // place.
-                if (tempTuple.CreateNewVersion && !IsLastUpdate())
+                if (objToBeUpdated.CreateNewVersion && !IsLastUpdate())
                 {
                     versioning = Versioning.True;
                 }
@@ -791,16 +790,16 @@ namespace PwbServerAddin.PdmActions.UpdatePdmFileData
                     string resultType = currentBomInstance.getType();
                     string resultId = currentBomInstance.getID();
 
-                    IDictionary<string, string> list;
-                    list = new Dictionary<string, string>();
+                    IDictionary<string, string> trafoAttributes;
+                    trafoAttributes = new Dictionary<string, string>();
                     string trafoAttrName = GetSessionInfo().GetCatiaTrafoAttr();
-                    list.Add(trafoAttrName, TrafoMatrix);
+                    trafoAttributes.Add(trafoAttrName, TrafoMatrix);
 
                     Item updateItem = _ArasUtilObj.UpdateItem(_Innovator,
                                                              _PdmSessionInfoObj.GetCatiaFileType(),
                                                              resultId,
                                                              resultType,
-                                                             list,
+                                                             trafoAttributes,
                                                              false);
 
                     if (updateItem.isError())
