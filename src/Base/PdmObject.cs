@@ -962,10 +962,10 @@ namespace PwbServerAddin.Base
             ICollection<PdmRelation> relations = null;
 
             string pdmMainClass = GetPdmMainClass();
-            bool isType2DCADFilePart = _PdmSessionInfo.IsCatiaFileType(pdmMainClass);
+            bool isCatiaFileType = _PdmSessionInfo.IsCatiaFileType(pdmMainClass);
 
             // get referenced CAD docs
-            if (!isType2DCADFilePart && pdmMainClass == _PdmSessionInfo.GetArasBomObjectType())
+            if (!isCatiaFileType && pdmMainClass == _PdmSessionInfo.GetArasBomObjectType())
             {
                 // get CAD docs for structured BOM part
                 PdmTree pdmTree = new PdmTree(_Innovator, _PdmSessionInfo, this, ref _ResponseXmlDoc, ref _Log);
@@ -1007,7 +1007,7 @@ namespace PwbServerAddin.Base
             {
                 // Only CAD file types also remove their native file and thumbnail; parts and
                 // relations are deleted alone.
-                firstPerformActionResult = DeleteItemInternal(_Innovator, InternalItem.getType(), InternalItem.getID(), isType2DCADFilePart); 
+                firstPerformActionResult = DeleteItemInternal(_Innovator, InternalItem.getType(), InternalItem.getID(), isCatiaFileType); 
                 firstPerformActionResult.getResult();
                 if (!firstPerformActionResult.isError())
                 {
@@ -1018,7 +1018,7 @@ namespace PwbServerAddin.Base
 
             if (Action == Action.Purge)
             {
-                firstPerformActionResult = PurgeItemInternal(_Innovator, InternalItem.getType(), InternalItem.getID(), isType2DCADFilePart);
+                firstPerformActionResult = PurgeItemInternal(_Innovator, InternalItem.getType(), InternalItem.getID(), isCatiaFileType);
                 firstPerformActionResult.getResult();
                 if (!firstPerformActionResult.isError())
                 {

@@ -52,9 +52,9 @@ namespace PwbServerAddin.PdmActions
             #endregion "get main relation object"
 
             #region get PdmObjects of relation
-            string RelClassRelevant1 = _PdmNodeUtilObj.GetPdmMainClass(
+            string LeftMainClass = _PdmNodeUtilObj.GetPdmMainClass(
                 RelationData.LeftClass);
-            string RelClassRelevant2 = _PdmNodeUtilObj.GetPdmMainClass(
+            string RightMainClass = _PdmNodeUtilObj.GetPdmMainClass(
                 RelationData.RightClass);
             string RelationType = _PdmNodeUtilObj.GetPdmMainClass(
                 RelationData.Class);
@@ -62,18 +62,18 @@ namespace PwbServerAddin.PdmActions
             IDictionary<string, string> Attributes = RelationData.DialogAttributes;
 
             Item LeftItem = _Innovator.getItemById(
-                RelClassRelevant1,
+                LeftMainClass,
                 RelationData.LeftId);
             _ArasUtilObj.CheckItem(
                 LeftItem,
-                "Object of type " + RelClassRelevant1 +
+                "Object of type " + LeftMainClass +
                 " does not exist.");
             Item RightItem = _Innovator.getItemById(
-                RelClassRelevant2,
+                RightMainClass,
                 RelationData.RightId);
             _ArasUtilObj.CheckItem(
                 RightItem,
-                "Object of type " + RelClassRelevant2 +
+                "Object of type " + RightMainClass +
                 " does not exist.");
 
             PdmObject LeftPdmObj = new PdmObject(
